@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using IDA.Common.IP;
 using System.Net;
 using IDA.Common.Models;
 using IDA.Common.Enums;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using IDA.Common.IP;
 using IDA.Common.Models;
 using IDA.Common.Enums;
 using NLog;

@@ -6,7 +6,6 @@
  * removal raises UserChanged with TicketGranted or TicketLogout, and every change reschedules a
  * one-shot timer for the entry that expires first. Failures are logged and rethrown to the caller.
  */
-using Anotar.NLog;
 using IDA.Common.Helper;
 using IDA.Enums;
 using IDA.Extensions;
@@ -24,6 +23,8 @@ namespace IDA.Authentication
 {
     public class AuthenticationManager
     {
+        private static readonly Logger AnotarLogger = LogManager.GetLogger("IDA.Authentication.AuthenticationManager");
+
         /// <summary>
         /// Wildcard patterns matched against "name@domain". The constructor substitutes an empty
         /// list for null, so this is never null.
@@ -70,7 +71,7 @@ namespace IDA.Authentication
             cleanupTimer = new Timer(CleanupWork);
             if (this.excludeFQDNUsersFromLogin.Any())
             {
-                LogTo.Debug("Excluding the following users: {0}", string.Join(", ", excludeFQDNUsersFromLogin));
+                AnotarLogger.Debug("Excluding the following users: {0}", string.Join(", ", excludeFQDNUsersFromLogin));
             }
         }
 
@@ -106,7 +107,7 @@ namespace IDA.Authentication
                 if (!effectedUsers.Any())
                 {
                     string description = $"No user to change for group changes of group: {groupEvent.Name}, domain: {groupEvent.Domain}, effected UserID {groupEvent.Sid}";
-                    LogTo.Debug(description);
+                    AnotarLogger.Debug(description);
                 }
 
 
@@ -133,25 +134,25 @@ namespace IDA.Authentication
                                 {
                                     loggedInUsers.Add(newInfo);
                                     OnUserChanged(new UserHasChangedArgs(newInfo, NotifyAction.TicketGranted));
-                                    LogTo.Debug("Groups changed for user {0}, now member in {1}", user.Account.FullName, newInfo.Groups != null ? string.Join(", ", newInfo.Groups.Select(group => group.Name)) : string.Empty);
+                                    AnotarLogger.Debug("Groups changed for user {0}, now member in {1}", user.Account.FullName, newInfo.Groups != null ? string.Join(", ", newInfo.Groups.Select(group => group.Name)) : string.Empty);
                                 }
                             }
                             else
                             {
-                                LogTo.Warn("Failed to change groups for {0} with reason: Couldn't find user any more", x.Account.FullName);
+                                AnotarLogger.Warn("Failed to change groups for {0} with reason: Couldn't find user any more", x.Account.FullName);
                             }
                         }
                         else
                         {
                             this.TryRemoveUser(x);
-                            LogTo.Warn("Failed to change groups for {0} with reason: Couldn't find groups for user", x.Account.Name);
+                            AnotarLogger.Warn("Failed to change groups for {0} with reason: Couldn't find groups for user", x.Account.Name);
                         }
                     }
                 });
             }
             catch (Exception ex)
             {
-                if (LogTo.IsWarnEnabled) LogTo.WarnException($"Failed to update group membership for user {groupEvent}", ex);
+                if (AnotarLogger.IsWarnEnabled) AnotarLogger.WarnException($"Failed to update group membership for user {groupEvent}", ex);
                 // A bare throw keeps the original stack trace for the caller.
                 throw;
             }
@@ -171,7 +172,7 @@ namespace IDA.Authentication
                 // fails, the event's own SID is kept and the logon continues.
                 if (logOnEvent.IsVirtualIp && !TryUpdateUserSid(logOnEvent))
                 {
-                    LogTo.Warn("Failed to update SID for user: {0}", logOnEvent);
+                    AnotarLogger.Warn("Failed to update SID for user: {0}", logOnEvent);
                 }
 
                 AccountInfo account = new AccountInfo(logOnEvent.Sid, logOnEvent.Domain, logOnEvent.Name);
@@ -210,17 +211,17 @@ namespace IDA.Authentication
                         // locks again (reentrant) and reschedules the timer.
                         loggedInUsers.Add(user);
                         OnUserChanged(new UserHasChangedArgs(user, NotifyAction.TicketGranted));
-                        LogTo.Debug("{0} logged in. Member in groups: {1}", user.Account.FullName, user.Groups != null ? string.Join(", ", user.Groups.Select(x => x.Name)) : string.Empty);
+                        AnotarLogger.Debug("{0} logged in. Member in groups: {1}", user.Account.FullName, user.Groups != null ? string.Join(", ", user.Groups.Select(x => x.Name)) : string.Empty);
                     }
                 }
                 else
                 {
-                    LogTo.Warn("Failed to add {0} with reason: {1}", logOnEvent.Sid, logOnEvent.IpAddress == null ? "Couldn't parse ip" : "Could't find groups for user");
+                    AnotarLogger.Warn("Failed to add {0} with reason: {1}", logOnEvent.Sid, logOnEvent.IpAddress == null ? "Couldn't parse ip" : "Could't find groups for user");
                 }
             }
             catch (Exception ex)
             {
-                if (LogTo.IsWarnEnabled) LogTo.WarnException($"User could not be logged in to the system! {logOnEvent}", ex);
+                if (AnotarLogger.IsWarnEnabled) AnotarLogger.WarnException($"User could not be logged in to the system! {logOnEvent}", ex);
                 throw;
             }
         }
@@ -236,7 +237,7 @@ namespace IDA.Authentication
 
                 if (logOnEvent.IsVirtualIp && !TryUpdateUserSid(logOnEvent))
                 {
-                    LogTo.Warn("Failed to update SID for user: {0}", logOnEvent);
+                    AnotarLogger.Warn("Failed to update SID for user: {0}", logOnEvent);
                 }
 
                 if (logOnEvent.IpAddress != null)
@@ -253,7 +254,7 @@ namespace IDA.Authentication
             }
             catch (Exception ex)
             {
-                if (LogTo.IsWarnEnabled) LogTo.WarnException($"Failed to log out user. Logout event: {logOnEvent}.", ex);
+                if (AnotarLogger.IsWarnEnabled) AnotarLogger.WarnException($"Failed to log out user. Logout event: {logOnEvent}.", ex);
                 throw;
             }
         }
@@ -386,12 +387,12 @@ namespace IDA.Authentication
             string fullDomainName;
             if (helper.TryGetFullDomainName(domain, out fullDomainName))
             {
-                LogTo.Trace("Using full domain name {0}", fullDomainName);
+                AnotarLogger.Trace("Using full domain name {0}", fullDomainName);
             }
             else
             {
                 fullDomainName = domain;
-                LogTo.Warn("Could not find full domain name, using {0}", domain);
+                AnotarLogger.Warn("Could not find full domain name, using {0}", domain);
             }
 
             return fullDomainName;

@@ -22,7 +22,7 @@ using IDA.Enums;
 using IDA.Extensions;
 using NLog;
 using IDA.Authentication;
-using IDA.Common.IP;
+using AuthenticationManager = IDA.Authentication.AuthenticationManager;
 
 namespace IDA.cOS
 {
