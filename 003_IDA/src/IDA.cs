@@ -293,7 +293,7 @@ namespace IDA
             try
             {
                 configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                if (!configuration.HasFile)
+                if (!System.IO.File.Exists(configuration.FilePath)) // Mono's HasFile is true for a missing file
                 {
                     AnotarLogger.Fatal($"Method: '{MethodBase.GetCurrentMethod()}'. " + "Failed to open IDA configuration");
                     return false;
@@ -391,6 +391,9 @@ namespace IDA
                     case "remoteMonitors":
                         this.settings.RemoteMonitors = ConfigurationHelper.GetValuesAsList(element.Value);
                         break;
+                    case "refreshTimeout":
+                        this.settings.RefreshTimeout = TimeSpan.FromSeconds(ConfigurationHelper.GetUserTimeOut(element.Value));
+                        break;
                     // These keys are recognised but have no effect on the settings here.
                     case "globalCatalogServers":
                     case "globalCatalogServersComment":
@@ -406,13 +409,14 @@ namespace IDA
 
         /// <summary>
         /// Opens the executable's config file, adds defaultAction and refreshTimeout if they are
-        /// absent, and saves. Saving needs write access to the file, and a failure propagates to
+        /// absent, and saves when it added one. Saving needs write access to the file, and a failure propagates to
         /// the caller.
         /// </summary>
         private void UpdateConfigurationFile()
         {
             var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             var appSettings = configuration.AppSettings.Settings;
+            var keyCount = appSettings.Count;
             if (appSettings["defaultAction"] == null)
             {
                 appSettings.Add("defaultAction", "Allow");
@@ -423,8 +427,10 @@ namespace IDA
                 // locale.
                 appSettings.Add("refreshTimeout", 60.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
-            // Modified mode writes only the settings that have changed.
-            configuration.Save(ConfigurationSaveMode.Modified);
+            // Saved only when a key was added to an existing file: Mono's Modified save of an unchanged file drops its
+            // appSettings.
+            if (appSettings.Count != keyCount && System.IO.File.Exists(configuration.FilePath))
+                configuration.Save(ConfigurationSaveMode.Modified);
             // Discards the cached appSettings section, so later ConfigurationManager reads see the
             // saved keys.
             ConfigurationManager.RefreshSection(configuration.AppSettings.SectionInformation.Name);
