@@ -310,6 +310,9 @@ namespace IDA.Authentication
             {
                 List<UserLoginInfo> usersWhoseTimeIsUp = loggedInUsers.Where(y => !y.IsUserStillAllowedToBeLogin()).ToList();
                 usersWhoseTimeIsUp.ForEach(y => TryRemoveUser(y));
+                // The timer may fire a moment before the first entry expires, so it is set again
+                // for whatever is left.
+                LoggedInUsers_CollectionChanged(this, null);
             }
         }
 
