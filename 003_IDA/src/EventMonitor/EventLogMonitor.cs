@@ -243,7 +243,7 @@ namespace IDA.EventMonitor
             }
             else
             {
-                this.authManager.LogOnUser(user);
+                this.authManager.LogOffUser(user);
             }
         }
 
