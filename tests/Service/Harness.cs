@@ -87,6 +87,52 @@ namespace IDA.Tests.Service
 <Data Name=""TargetUserName"">{group}</Data><Data Name=""TargetDomainName"">CORP</Data><Data Name=""TargetSid"">{Sid(groupRid)}</Data></EventData></Event>";
 
         /// <summary>
+        /// Starts the service as Program does, on a config file with these settings, listening on
+        /// a free port of 127.0.0.1.
+        /// </summary>
+        public global::IDA.IDA StartService(out int port, string allowedIP = "127.0.0.1")
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var settings = new Dictionary<string, string>
+            {
+                ["timeout"] = "3600", ["encryption"] = SharedKey, ["allowedIP"] = allowedIP, ["listeningIP"] = $"127.0.0.1:{port}",
+                ["defaultAction"] = "Allow", ["refreshTimeout"] = "60", ["queryGc"] = "false", ["localMonitorEnabled"] = "true",
+            };
+            ConfigFile = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).FilePath;
+            new XDocument(new XElement("configuration", new XElement("appSettings",
+                settings.Select(x => new XElement("add", new XAttribute("key", x.Key), new XAttribute("value", x.Value)))))).Save(ConfigFile);
+            var service = new global::IDA.IDA();
+            service.Start(null);
+            return service;
+        }
+
+        public const string SharedKey = "00112233445566778899AABBCCDDEEFF00112233445566778899AABBCCDDEEFF";
+
+        public string ConfigFile { get; private set; }
+
+        public static byte[] Key(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+
+        /// <summary>
+        /// Adds groups to the directory file and makes the user a member of them.
+        /// </summary>
+        public void AddGroups(string sam, IEnumerable<string> names)
+        {
+            var doc = XDocument.Load(DirectoryFile);
+            var domain = doc.Root.Element("domain");
+            var user = domain.Elements("user").Single(u => (string)u.Attribute("sam") == sam);
+            var rid = 5000;
+            foreach (var name in names)
+            {
+                domain.Add(new XElement("group", new XAttribute("name", name), new XAttribute("sid", Sid(++rid))));
+                user.SetAttributeValue("groups", (string)user.Attribute("groups") + " " + Sid(rid));
+            }
+            doc.Save(DirectoryFile);
+        }
+
+        /// <summary>
         /// Sets the SIDs of the groups a user of the directory file belongs to.
         /// </summary>
         public void SetGroups(string sam, params int[] groupRids)
