@@ -409,8 +409,8 @@ namespace IDA
 
         /// <summary>
         /// Opens the executable's config file, adds defaultAction and refreshTimeout if they are
-        /// absent, and saves when it added one. Saving needs write access to the file, and a failure propagates to
-        /// the caller.
+        /// absent, and saves when it added one. Saving needs write access to the file, and a
+        /// failure propagates to the caller.
         /// </summary>
         private void UpdateConfigurationFile()
         {
@@ -427,8 +427,8 @@ namespace IDA
                 // locale.
                 appSettings.Add("refreshTimeout", 60.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
-            // Saved only when a key was added to an existing file: Mono's Modified save of an unchanged file drops its
-            // appSettings.
+            // Saved only when a key was added to an existing file: Mono's Modified save of an
+            // unchanged file drops its appSettings.
             if (appSettings.Count != keyCount && System.IO.File.Exists(configuration.FilePath))
                 configuration.Save(ConfigurationSaveMode.Modified);
             // Discards the cached appSettings section, so later ConfigurationManager reads see the
