@@ -29,9 +29,14 @@ namespace System.DirectoryServices.ActiveDirectory
             return XDocument.Load(Path).Root.Elements("domain").ToList();
         }
 
-        internal static XElement FindDomain(string name) => Domains().FirstOrDefault(d =>
-            string.Equals((string)d.Attribute("name"), name, StringComparison.OrdinalIgnoreCase)
-            || string.Equals((string)d.Attribute("dns"), name, StringComparison.OrdinalIgnoreCase));
+        internal static XElement FindDomain(string name) => Domains().FirstOrDefault(d => IsNamed(d, name));
+
+        /// <summary>
+        /// A domain is named by its short or full name, case-insensitively.
+        /// </summary>
+        internal static bool IsNamed(XElement domain, string name) =>
+            string.Equals((string)domain.Attribute("name"), name, StringComparison.OrdinalIgnoreCase)
+            || string.Equals((string)domain.Attribute("dns"), name, StringComparison.OrdinalIgnoreCase);
     }
 
     public class ActiveDirectoryObjectNotFoundException : Exception
@@ -170,12 +175,8 @@ namespace System.DirectoryServices
         internal DirectoryEntry(XElement entry)
         {
             this.entry = entry;
-            foreach (var name in new[] { "objectSid", "name", "sAMAccountName", "userPrincipalName" })
-            {
-                var value = name == "objectSid" ? Binary((string)entry.Attribute("sid")) : (object)(string)entry.Attribute(name == "userPrincipalName" ? "upn" : name == "sAMAccountName" ? "sam" : entry.Name == "user" ? "sam" : "name");
-                if (value != null)
-                    Properties[name].Add(value);
-            }
+            Properties["objectSid"].Add(Binary((string)entry.Attribute("sid")));
+            Properties["name"].Add((string)entry.Attribute(entry.Name == "user" ? "sam" : "name"));
         }
 
         internal string Path { get; }
@@ -208,7 +209,7 @@ namespace System.DirectoryServices
                 throw new COMException($"Invalid directory path {Path}");
             var domains = DirectoryFile.Domains();
             if (match.Groups[1].Value.ToUpperInvariant() == "LDAP")
-                domains = domains.Where(d => d == DirectoryFile.FindDomain(match.Groups[2].Value) || string.Equals((string)d.Attribute("dns"), match.Groups[2].Value, StringComparison.OrdinalIgnoreCase)).ToList();
+                domains = domains.Where(d => DirectoryFile.IsNamed(d, match.Groups[2].Value)).ToList();
             else if (!string.Equals((string)domains.FirstOrDefault()?.Attribute("dns"), match.Groups[2].Value, StringComparison.OrdinalIgnoreCase))
                 domains.Clear();
             if (!domains.Any())
@@ -218,8 +219,6 @@ namespace System.DirectoryServices
 
         internal static byte[] Binary(string sid)
         {
-            if (sid == null)
-                return null;
             var identifier = new SecurityIdentifier(sid);
             var bytes = new byte[identifier.BinaryLength];
             identifier.GetBinaryForm(bytes, 0);
