@@ -102,12 +102,15 @@ namespace IDA.Tests.Service
                 ["defaultAction"] = "Allow", ["refreshTimeout"] = "60", ["queryGc"] = "false", ["localMonitorEnabled"] = "true",
             };
             ConfigFile = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).FilePath;
-            new XDocument(new XElement("configuration", new XElement("appSettings",
-                settings.Select(x => new XElement("add", new XAttribute("key", x.Key), new XAttribute("value", x.Value)))))).Save(ConfigFile);
+            WriteConfig(ConfigFile, settings);
             var service = new global::IDA.IDA();
             service.Start(null);
             return service;
         }
+
+        public static void WriteConfig(string file, Dictionary<string, string> settings) =>
+            new XDocument(new XElement("configuration", new XElement("appSettings",
+                settings.Select(x => new XElement("add", new XAttribute("key", x.Key), new XAttribute("value", x.Value)))))).Save(file);
 
         public const string SharedKey = "00112233445566778899AABBCCDDEEFF00112233445566778899AABBCCDDEEFF";
 

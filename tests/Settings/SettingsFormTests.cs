@@ -37,9 +37,7 @@ namespace IDA.Tests.Settings
 
         private string ConfigFile => Path.Combine(folder, "IDA.exe.config");
 
-        private void WriteConfig(Dictionary<string, string> settings) =>
-            new XDocument(new XElement("configuration", new XElement("appSettings",
-                settings.Select(x => new XElement("add", new XAttribute("key", x.Key), new XAttribute("value", x.Value)))))).Save(ConfigFile);
+        private void WriteConfig(Dictionary<string, string> settings) => Service.Harness.WriteConfig(ConfigFile, settings);
 
         private Dictionary<string, string> ReadConfig() =>
             XDocument.Load(ConfigFile).Descendants("add").ToDictionary(x => (string)x.Attribute("key"), x => (string)x.Attribute("value"));
