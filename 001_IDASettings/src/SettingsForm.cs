@@ -281,8 +281,7 @@ namespace IDA_Settings
         #region Menu events
 
         /// <summary>
-        /// Discards edits by emptying three lists and reloading from the file; the remote monitor
-        /// list and the filter rules are not cleared here.
+        /// Discards edits by emptying the lists and the filter rules and reloading from the file.
         /// </summary>
         private void revertSubMenu_Click(object sender, EventArgs e)
         {
@@ -300,6 +299,9 @@ namespace IDA_Settings
             listViewAllowed.Items.Clear();
             listViewExcludedUsers.Items.Clear();
             listViewListening.Items.Clear();
+            listViewRemoteMonitors.Items.Clear();
+            m_filteredIpAddress.FilteredIps.Clear();
+            UpdateDataGridFiltered();
         }
 
         /// <summary>

@@ -174,6 +174,30 @@ namespace IDA.Tests.Settings
         }
 
         [Fact]
+        public void Revert_DropsAddedRemoteMonitorsAndFilterRulesTheFileLacks()
+        {
+            var settings = Settings();
+            settings.Remove("remoteMonitors");
+            settings.Remove("filteredIP");
+            settings.Remove("filteredIPComments");
+            WriteConfig(settings);
+            WithForm(form =>
+            {
+                Field<TextBox>(form, "textBoxRemoteName").Text = "ws02";
+                Click(form, "buttonRemoteAdd_Click");
+                Field<TextBox>(form, "txtIpfilter").Text = "10.1.2.0/24";
+                Field<ComboBox>(form, "action_combobox").SelectedItem = "Allow";
+                Click(form, "add_button_Click");
+                Click(form, "revertSubMenu_Click");
+                Assert.Empty(Field<ListView>(form, "listViewRemoteMonitors").Items);
+                Assert.Empty(Field<DataGridView>(form, "ipfilter_grid").Rows);
+                Call(form, "SaveFileConfig");
+            });
+            Assert.DoesNotContain("remoteMonitors", ReadConfig().Keys);
+            Assert.DoesNotContain("filteredIP", ReadConfig().Keys);
+        }
+
+        [Fact]
         public void ServiceMenu_StartsAndStopsTheService()
         {
             var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
