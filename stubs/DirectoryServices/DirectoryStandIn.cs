@@ -86,9 +86,8 @@ namespace System.DirectoryServices.ActiveDirectory
         /// </summary>
         public static Domain GetDomain(DirectoryContext context)
         {
-            var domain = DirectoryFile.FindDomain(context.Name)
-                ?? throw new ActiveDirectoryObjectNotFoundException($"Domain {context.Name} does not exist or could not be contacted");
-            return new Domain((string)domain.Attribute("dns"));
+            return Of(DirectoryFile.FindDomain(context.Name)
+                ?? throw new ActiveDirectoryObjectNotFoundException($"Domain {context.Name} does not exist or could not be contacted"));
         }
 
         internal static Domain Of(XElement domain) => new Domain((string)domain.Attribute("dns"));
