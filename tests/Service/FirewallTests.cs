@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using FirewallPeer;
+using IDA.Common.Helper;
 using Xunit;
 
 namespace IDA.Tests.Service
@@ -31,7 +32,7 @@ namespace IDA.Tests.Service
             Peer peer = null;
             Assert.True(Harness.WaitFor(() =>
             {
-                try { peer = new Peer("127.0.0.1", port, Harness.Key(key), proto); }
+                try { peer = new Peer("127.0.0.1", port, ConfigurationHelper.GetEncryptionKey(key), proto); }
                 catch (System.Net.Sockets.SocketException) { }
                 return peer != null;
             }));

@@ -92,10 +92,7 @@ namespace IDA.Tests.Service
         /// </summary>
         public global::IDA.IDA StartService(out int port, string allowedIP = "127.0.0.1")
         {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            port = FreePort();
             var settings = new Dictionary<string, string>
             {
                 ["timeout"] = "3600", ["encryption"] = SharedKey, ["allowedIP"] = allowedIP, ["listeningIP"] = $"127.0.0.1:{port}",
@@ -108,6 +105,18 @@ namespace IDA.Tests.Service
             return service;
         }
 
+        /// <summary>
+        /// A port of 127.0.0.1 that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public static void WriteConfig(string file, Dictionary<string, string> settings) =>
             new XDocument(new XElement("configuration", new XElement("appSettings",
                 settings.Select(x => new XElement("add", new XAttribute("key", x.Key), new XAttribute("value", x.Value)))))).Save(file);
@@ -115,8 +124,6 @@ namespace IDA.Tests.Service
         public const string SharedKey = "00112233445566778899AABBCCDDEEFF00112233445566778899AABBCCDDEEFF";
 
         public string ConfigFile { get; private set; }
-
-        public static byte[] Key(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
 
         /// <summary>
         /// Adds groups to the directory file and makes the user a member of them.

@@ -200,10 +200,7 @@ namespace IDA.Tests.Settings
         [Fact]
         public void ServiceMenu_StartsAndStopsTheService()
         {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = Service.Harness.FreePort();
             var settings = Settings();
             settings["listeningIP"] = $"127.0.0.1:{port};";
             WriteConfig(settings);
