@@ -19,16 +19,10 @@ namespace IDA
         /// </summary>
         public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(36000);
         /// <summary>
-        /// Replaced only when the encryption setting yields a non-null key. Each listener receives
-        /// this key.
+        /// Set only when the encryption setting yields a non-null key. Each listener receives this
+        /// key; without one, no peer can negotiate.
         /// </summary>
-        public byte[] EncryptionKey { get; set; } = new byte[]
-        {
-            0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
-            0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
-            0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
-            0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
-        };
+        public byte[] EncryptionKey { get; set; }
         /// <summary>
         /// Passed to every listener together with the key.
         /// </summary>

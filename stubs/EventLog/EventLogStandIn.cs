@@ -34,7 +34,7 @@ namespace System.Diagnostics.Eventing.Reader
     /// <summary>
     /// A machine whose logs are read: null is this machine.
     /// </summary>
-    public class EventLogSession
+    public class EventLogSession : IDisposable
     {
         public EventLogSession(string server)
         {
@@ -42,6 +42,8 @@ namespace System.Diagnostics.Eventing.Reader
         }
 
         internal string Server { get; }
+
+        public void Dispose() { }
     }
 
     public class EventLogQuery
@@ -110,7 +112,7 @@ namespace System.Diagnostics.Eventing.Reader
         }
     }
 
-    public class EventRecord
+    public class EventRecord : IDisposable
     {
         private readonly string xml;
 
@@ -132,6 +134,8 @@ namespace System.Diagnostics.Eventing.Reader
         public DateTime? TimeCreated { get; }
 
         public string ToXml() => xml;
+
+        public void Dispose() { }
 
         /// <summary>
         /// Null when the file is not (yet) a whole event.

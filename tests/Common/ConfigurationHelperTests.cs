@@ -21,8 +21,8 @@ namespace IDA.Tests.Common
         [Fact]
         public void ListeningEndpoints_ParseEntries_OrFallBackToPort9999OnAnyMalformedEntry()
         {
-            var endpoints = ConfigurationHelper.GetListeningIpAddresses("127.0.0.1:9999;127.0.0.1:9999;10.0.0.1:80;bad:1");
-            Assert.Equal(new[] { "127.0.0.1:9999", "10.0.0.1:80" }, endpoints.Select(e => e.ToString()));
+            var endpoints = ConfigurationHelper.GetListeningIpAddresses("127.0.0.1:9999;127.0.0.1:9999;10.0.0.1:80;bad:1;::1:9998");
+            Assert.Equal(new[] { "127.0.0.1:9999", "10.0.0.1:80", "[::1]:9998" }, endpoints.Select(e => e.ToString()));
 
             Assert.Equal("0.0.0.0:9999", Assert.Single(ConfigurationHelper.GetListeningIpAddresses("")).ToString());
             Assert.Equal("0.0.0.0:9999", Assert.Single(ConfigurationHelper.GetListeningIpAddresses("127.0.0.1:1;127.0.0.2")).ToString());

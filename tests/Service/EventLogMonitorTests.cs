@@ -94,6 +94,15 @@ namespace IDA.Tests.Service
                 Assert.Empty(manager.GetLoginUsers());
                 Assert.True(Harness.WaitFor(() => manager.GetLoginUsers().Any()));
             }
+
+            // A machine without the virtual IP log still has its Security log replayed.
+            manager = Harness.NewManager();
+            harness.Write(Harness.Security, Harness.Logon("bob", 1202, "10.0.0.6"), "dc03");
+            using (var monitor = new EventLogMonitor(Parser(tsvip: true), manager, "dc03"))
+            {
+                monitor.Start();
+                Assert.Equal(new[] { "bob@corp.example 10.0.0.6 Domain Users,Staff,Engineering" }, Harness.Users(manager));
+            }
         }
     }
 }

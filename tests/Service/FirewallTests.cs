@@ -19,9 +19,9 @@ namespace IDA.Tests.Service
             File.Delete(harness.ConfigFile);
         }
 
-        private global::IDA.IDA Start(out int port, string allowedIP = "127.0.0.1")
+        private global::IDA.IDA Start(out int port, string allowedIP = "127.0.0.1", bool withKey = true)
         {
-            var service = harness.StartService(out port, allowedIP);
+            var service = harness.StartService(out port, allowedIP, withKey);
             started.Add(service);
             return service;
         }
@@ -112,6 +112,10 @@ namespace IDA.Tests.Service
             Assert.StartsWith("ERROR", wrongKey.Admit());
             Assert.Null(wrongKey.Receive());
             Assert.Null(Connect(port).Admit());
+
+            // Without a configured key there is no key a peer could know, the all-zero one included.
+            Start(out port, withKey: false);
+            Assert.NotNull(Connect(port, new string('0', 64)).Admit());
         }
 
         [Fact]

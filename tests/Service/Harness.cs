@@ -90,7 +90,7 @@ namespace IDA.Tests.Service
         /// Starts the service as Program does, on a config file with these settings, listening on
         /// a free port of 127.0.0.1.
         /// </summary>
-        public global::IDA.IDA StartService(out int port, string allowedIP = "127.0.0.1")
+        public global::IDA.IDA StartService(out int port, string allowedIP = "127.0.0.1", bool withKey = true)
         {
             port = FreePort();
             var settings = new Dictionary<string, string>
@@ -98,6 +98,8 @@ namespace IDA.Tests.Service
                 ["timeout"] = "3600", ["encryption"] = SharedKey, ["allowedIP"] = allowedIP, ["listeningIP"] = $"127.0.0.1:{port}",
                 ["defaultAction"] = "Allow", ["refreshTimeout"] = "60", ["queryGc"] = "false", ["localMonitorEnabled"] = "true",
             };
+            if (!withKey)
+                settings.Remove("encryption");
             ConfigFile = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).FilePath;
             WriteConfig(ConfigFile, settings);
             var service = new global::IDA.IDA();

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using IDA.Authentication;
 using IDA.Common.Enums;
 using Xunit;
@@ -48,6 +50,40 @@ namespace IDA.Tests.Service
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void DebugMode_KeepsTakingCommandsWhenItsPortIsTaken()
+        {
+            var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            var folder = Path.Combine(Path.GetTempPath(), "ida-start-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith("IDA.exe") || f.EndsWith("NLog.config")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            Harness.WriteConfig(Path.Combine(folder, "IDA.exe.config"), new Dictionary<string, string>
+            {
+                ["encryption"] = Harness.SharedKey, ["allowedIP"] = "127.0.0.1", ["listeningIP"] = $"127.0.0.1:{((IPEndPoint)taken.LocalEndpoint).Port}",
+            });
+            var start = new ProcessStartInfo("mono", "IDA.exe debug") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.EnvironmentVariables["IDA_EVENTLOG_DIR"] = Path.Combine(folder, "eventlogs");
+            try
+            {
+                using (var process = Process.Start(start))
+                {
+                    Thread.Sleep(3000);
+                    process.StandardInput.WriteLine("listusers");
+                    process.StandardInput.WriteLine("quit");
+                    var output = process.StandardOutput.ReadToEnd();
+                    Assert.True(process.WaitForExit(30000));
+                    Assert.Contains("No users are currently authenticated.", output);
+                    Assert.Equal(0, process.ExitCode);
+                }
+            }
+            finally
+            {
+                taken.Stop();
             }
         }
 

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using IDA.cOS;
+using IDA.Enums;
 using Xunit;
 
 namespace IDA.Tests.Service
@@ -55,6 +57,43 @@ namespace IDA.Tests.Service
             {
                 listener.Stop();
             }
+        }
+
+        [Fact]
+        public void ReadCommand_JoinsACommandSplitAcrossReads()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var (client, peer) = Connect(listener);
+                void Write(string text) => peer.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(text), 0, text.Length);
+                string Read() => System.Text.Encoding.ASCII.GetString(client.ReadCommand());
+
+                Write("ONE\r\nTW");
+                Assert.Equal("ONE\r\n", Read());
+                Write("O\r");
+                var second = System.Threading.Tasks.Task.Run(Read);
+                System.Threading.Thread.Sleep(300);
+                Write("\nTHREE\r\n");
+                Assert.Equal("TWO\r\n", second.Result);
+                Assert.Equal("THREE\r\n", Read());
+                client.Close();
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void NotifyClients_RefusesNullOrEmptyArguments()
+        {
+            var listener = new cOSListener(new IPEndPoint(IPAddress.Loopback, 0), Harness.NewManager(), new byte[32], new List<System.Net.IPNetwork>());
+            var ip = IPAddress.Parse("10.0.0.5");
+            Assert.Equal("ip", Assert.Throws<ArgumentNullException>(() => listener.NotifyClients("bob@corp.example", null, new[] { "Staff" }, 60, NotifyAction.TicketGranted)).ParamName);
+            Assert.Equal("groups", Assert.Throws<ArgumentNullException>(() => listener.NotifyClients("bob@corp.example", ip, null, 60, NotifyAction.TicketGranted)).ParamName);
+            Assert.Equal("groups", Assert.Throws<ArgumentException>(() => listener.NotifyClients("bob@corp.example", ip, new string[0], 60, NotifyAction.TicketGranted)).ParamName);
         }
 
         [Fact]

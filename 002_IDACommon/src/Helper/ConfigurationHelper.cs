@@ -141,10 +141,11 @@ namespace IDA.Common.Helper
                 {
                     if (!string.IsNullOrWhiteSpace(ipAddress))
                     {
-                        // The address is the text before the first ':' and the port the text after
-                        // it; an entry with no ':' throws when index 1 is read, which the catch
-                        // turns into the default for the whole setting.
-                        var arrStrIPs = ipAddress.Split(':');
+                        // The address is the text before the last ':' (an IPv6 address holds
+                        // colons too) and the port the text after it; an entry with no ':' throws
+                        // in Substring, which the catch turns into the default for the whole
+                        // setting.
+                        var arrStrIPs = new[] { ipAddress.Substring(0, ipAddress.LastIndexOf(':')), ipAddress.Substring(ipAddress.LastIndexOf(':') + 1) };
                         arrStrIPs[0] = arrStrIPs[0].TrimEnd(';');
                         arrStrIPs[1] = arrStrIPs[1].TrimEnd(';');
 

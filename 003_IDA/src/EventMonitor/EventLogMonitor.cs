@@ -179,9 +179,9 @@ namespace IDA.EventMonitor
         /// </summary>
         private void ReadRecentLogs()
         {
+            EventLogSession session = null;
             try
             {
-                EventLogSession session = null;
                 if (this.remoteServer != null)
                 {
                     session = new EventLogSession(this.remoteServer);
@@ -206,6 +206,7 @@ namespace IDA.EventMonitor
 
                             for (var eventInstance = logReader.ReadEvent(); eventInstance != null; eventInstance = logReader.ReadEvent())
                             {
+                                using (eventInstance)
                                 if (parser.TryParseUserEvent(eventInstance, out var userEvent))
                                 {
                                     groupedEvents[userEvent.IpAddress] = userEvent;
@@ -216,11 +217,9 @@ namespace IDA.EventMonitor
                     }
                     catch (EventLogNotFoundException e)
                     {
-                        // A missing log ends the whole replay, and events already collected from
-                        // earlier queries are not acted on; the finally block still opens the
-                        // gate.
+                        // A missing log is skipped; the events of the other queries are still
+                        // replayed.
                         AnotarLogger.WarnException("Method: 'Void ReadRecentLogs()'. " + "Failed to query the event log!", e);
-                        return;
                     }
                 }
 
@@ -231,6 +230,7 @@ namespace IDA.EventMonitor
             }
             finally
             {
+                session?.Dispose();
                 this.waitOnReadingOldEvent.Set();
             }
         }
@@ -305,9 +305,13 @@ namespace IDA.EventMonitor
             lock (this.eventMonitorLock)
             {
                 // All watchers are disabled first, so Connect re-enables them from a known state.
+                // Disabling waits for running callbacks, so the gate is opened meanwhile to let a
+                // callback held there finish.
                 this.reconnectTimer.Stop();
 
+                this.waitOnReadingOldEvent.Set();
                 this.logWatchers.ForEach(x => x.EventLogWatcher.Enabled = false);
+                this.waitOnReadingOldEvent.Reset();
 
                 if (Connect())
                 {

@@ -149,28 +149,30 @@ namespace IDA.Utils
                     var searchResult = searcher.FindOne();
                     if (searchResult != null)
                     {
-                        DirectoryEntry dirEntry = searchResult.GetDirectoryEntry();
-                        // tokenGroups is a constructed attribute, so it has to be requested with
-                        // RefreshCache before Properties can return it. It holds the binary SIDs
-                        // of all security groups, nested ones included.
-                        dirEntry.RefreshCache(new string[] { "tokenGroups" });
-                        foreach (byte[] resultBytes in dirEntry.Properties["tokenGroups"])
+                        using (DirectoryEntry dirEntry = searchResult.GetDirectoryEntry())
                         {
-                            // The SID bytes start at offset 0 of each value.
-                            SecurityIdentifier sid = new SecurityIdentifier(resultBytes, 0);
-                            // Use SID to finally get the group name etc
-                            DirectorySearcher sIDsearcher = new DirectorySearcher();
-                            sIDsearcher.SearchRoot = root;
-                            // A directory filter accepts the string SID form, so each group is
-                            // found under the same root by its objectSid. A SID with no matching
-                            // object is skipped.
-                            sIDsearcher.Filter = $"({ADObjectSid}={sid.Value})";
-                            sIDsearcher.PropertiesToLoad.Add(ADName);
-                            sIDsearcher.PropertiesToLoad.Add(ADObjectSid);
-                            SearchResult result2 = sIDsearcher.FindOne();
-                            if (result2 != null)
+                            // tokenGroups is a constructed attribute, so it has to be requested with
+                            // RefreshCache before Properties can return it. It holds the binary SIDs
+                            // of all security groups, nested ones included.
+                            dirEntry.RefreshCache(new string[] { "tokenGroups" });
+                            foreach (byte[] resultBytes in dirEntry.Properties["tokenGroups"])
                             {
-                                result.Add(new GroupInfo(new SecurityIdentifier((byte[])result2.Properties[ADObjectSid][0], 0).ToString(), (string)result2.Properties[ADName][0]));
+                                // The SID bytes start at offset 0 of each value.
+                                SecurityIdentifier sid = new SecurityIdentifier(resultBytes, 0);
+                                // Use SID to finally get the group name etc
+                                DirectorySearcher sIDsearcher = new DirectorySearcher();
+                                sIDsearcher.SearchRoot = root;
+                                // A directory filter accepts the string SID form, so each group is
+                                // found under the same root by its objectSid. A SID with no matching
+                                // object is skipped.
+                                sIDsearcher.Filter = $"({ADObjectSid}={sid.Value})";
+                                sIDsearcher.PropertiesToLoad.Add(ADName);
+                                sIDsearcher.PropertiesToLoad.Add(ADObjectSid);
+                                SearchResult result2 = sIDsearcher.FindOne();
+                                if (result2 != null)
+                                {
+                                    result.Add(new GroupInfo(new SecurityIdentifier((byte[])result2.Properties[ADObjectSid][0], 0).ToString(), (string)result2.Properties[ADName][0]));
+                                }
                             }
                         }
                     }

@@ -77,6 +77,7 @@ namespace IDA.cOS
 
 		private ProtocolPhase m_phase = ProtocolPhase.Negotiating;
 		private Queue<byte[]> m_clientCommands = new Queue<byte[]>();
+		private byte[] m_partialCommand = new byte[0]; // Bytes after the last CRLF, kept for the next read
 
 		public int lproto;
 
@@ -219,7 +220,7 @@ namespace IDA.cOS
 					// Client reported a error, throw an exception with that error
 					//
 					var data = new byte[length - i];
-					Array.Copy(message, i - 1, data, 0, length - i);
+					Array.Copy(message, i, data, 0, length - i);
 					var errorText = encoding.GetString(data, 0, data.Length);
 					throw new Exception(errorText.Trim());
 				}
@@ -325,13 +326,15 @@ namespace IDA.cOS
 
 		public byte[] ReadCommand()
 		{
-			if (m_clientCommands.Count == 0)
+			while (m_clientCommands.Count == 0)
 			{
-				var message = new byte[40 * 1024];
+				var message = new byte[m_partialCommand.Length + 40 * 1024];
+				Array.Copy(m_partialCommand, message, m_partialCommand.Length);
 				var stream = m_tcpClient.GetStream();
-				var nBytes = stream.Read(message, 0, message.Length);
-				if (nBytes == 0)
+				var nRead = stream.Read(message, m_partialCommand.Length, 40 * 1024);
+				if (nRead == 0)
 					return null;
+				var nBytes = m_partialCommand.Length + nRead;
 
 				int nStart = 0;
 				int nCurrent = 0;
@@ -340,6 +343,8 @@ namespace IDA.cOS
 					if (message[nCurrent] == '\r')
 					{
 						nCurrent++;
+						if (nCurrent == nBytes)
+							break; // LF may come with the next read
 						if (message[nCurrent] != '\n')
 						{
 							nCurrent++;
@@ -364,6 +369,8 @@ namespace IDA.cOS
 					else
 						nCurrent++;
 				}
+				m_partialCommand = new byte[nBytes - nStart];
+				Array.Copy(message, nStart, m_partialCommand, 0, m_partialCommand.Length);
 			}
 
 			if (m_clientCommands.Count == 0)

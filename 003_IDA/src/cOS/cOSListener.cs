@@ -131,7 +131,7 @@ namespace IDA.cOS
         public void NotifyClients(String username, IPAddress ip, IEnumerable<String> groups, double timeout, NotifyAction action)
         {
             const string debugMessage = "Notify Clients - UserName: {0} IP: {1} Groups: {2} Action: {3}";
-            AnotarLogger.Debug("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + debugMessage, username, ip.ToString(), string.Join(", ", groups), action);
+            AnotarLogger.Debug("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + debugMessage, username, ip?.ToString(), groups == null ? null : string.Join(", ", groups), action);
 
             // Null checks come first so each null argument gets its own ArgumentNullException;
             // every failure is logged and then thrown, so the caller sees the exception.
@@ -159,14 +159,12 @@ namespace IDA.cOS
                 AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + message);
                 throw new ArgumentException("username cannot be empty", "username");
             }
-            if (String.IsNullOrEmpty(username))
+            if (!groups.Any())
             {
                 const string message = "Ignoring NotifyClients call: groups cannot be empty";
                 AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + message);
                 throw new ArgumentException("groups cannot be empty", "groups");
             }
-
-            String state = String.Empty;
 
             // The lock keeps m_clients from changing while the loop below queues work for each
             // member; the sends themselves happen inside the queued delegates.
@@ -218,7 +216,7 @@ namespace IDA.cOS
                             // split over three lines takes three consecutive SEQNO values on that
                             // peer, and the USER part carries the lowest.
                             clientCopy.StateSequenceNumber++;
-                            state = clientCopy.StateSequenceNumber.ToString();
+                            String state = clientCopy.StateSequenceNumber.ToString();
                             string message = item.Replace("%%SEQNO%%", "SEQNO \"" + state + "\"");
 
                             // A send failure is only logged; the remaining parts for this peer are
@@ -272,9 +270,17 @@ namespace IDA.cOS
 
         private void ListenForClients()
         {
-            // Binding happens here on the listener thread; a failure at this point is outside the
-            // loop's try and is not caught by it.
-            m_tcpListener.Start();
+            // Binding happens here on the listener thread; a failure, such as a port already in
+            // use, is logged and ends the thread, since nothing else would catch it.
+            try
+            {
+                m_tcpListener.Start();
+            }
+            catch (SocketException e)
+            {
+                AnotarLogger.ErrorException("Method: 'Void ListenForClients()'. " + "Failed to listen on " + ipEndPoint, e);
+                return;
+            }
 
             while (true)
             {
@@ -378,9 +384,9 @@ namespace IDA.cOS
 
             try
             {
-                // Reads and handles one command per pass. An IOException outside shutdown or a
-                // ParseCommandException is logged and the loop continues, while a disconnect, a
-                // failed decryption or any other exception ends it.
+                // Reads and handles one command per pass. A ParseCommandException is logged and the
+                // loop continues, while a disconnect, an I/O error, a failed decryption or any other
+                // exception ends it.
                 for (;;)
                 {
                     byte[] receivedMessage;
@@ -407,6 +413,7 @@ namespace IDA.cOS
 
                         const string message3 = "I/O error when reading/handling commands.";
                         AnotarLogger.WarnException("Method: 'Task HandleClientCommunication(cOSClient)'. " + message3, e);
+                        break;
                     }
                     catch (System.Security.Cryptography.CryptographicException e)
                     {
