@@ -139,6 +139,10 @@ namespace IDA_Settings
         #region Member attributes
 
         private const int SERVICE_COMMAND_RECONFIGURE = 129;
+        /// <summary>
+        /// How long a start or stop may take before it counts as failed.
+        /// </summary>
+        private static readonly TimeSpan SERVICE_TIMEOUT = TimeSpan.FromSeconds(30);
         private const string FILE_NAME_CONFIG = "IDA.exe";
         /// <summary>
         /// The DEFAULT_*_TEXT values are placeholder texts. Handlers compare box contents with them
@@ -412,14 +416,12 @@ namespace IDA_Settings
                                 break;
                              // The grid is rebuilt only here during a load, so it shows whatever
                              // filteredIP has filled by the time this key is read. If the
-                             // collection reports needsSave, the file is rewritten at once,
-                             // mid-load, which can also raise the restart prompt; the finally
-                             // below then resets the menu items and unSaved as usual.
+                             // collection reports needsSave, the file is rewritten once every key
+                             // is read, which can also raise the restart prompt; the finally below
+                             // then resets the menu items and unSaved as usual.
                              case "filteredIPComments":
                                 m_filteredIpAddress.FillComments(element.Value);
                                 UpdateDataGridFiltered();
-                                if (m_filteredIpAddress.needsSave)
-                                    SaveFileConfig();
                                 break;
                             case "queryGc":
                                 // Convert.ToBoolean accepts "True" or "False" in any case, which
@@ -462,6 +464,8 @@ namespace IDA_Settings
                                 break;
                         }
                     }
+                    if (m_filteredIpAddress.needsSave)
+                        SaveFileConfig();
                 }
                 catch (ConfigurationErrorsException e)
                 {
@@ -487,9 +491,11 @@ namespace IDA_Settings
             // Set default connection settings if nessessary
             if (string.IsNullOrEmpty(textBoxEncryption.Text))
             {
-                // The array holds 32 bytes, so Hex2Key turns it into 64 hex characters, the same
-                // length ButtonEncryption_Click produces.
-                byte[] key = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                // A new random key of 32 bytes, as ButtonEncryption_Click makes, so Hex2Key turns
+                // it into 64 hex characters.
+                byte[] key = new byte[32];
+                using (RandomNumberGenerator rngCsp = RandomNumberGenerator.Create())
+                    rngCsp.GetBytes(key);
                 textBoxEncryption.Text = Hex2Key(key);
             }
 
@@ -683,7 +689,9 @@ namespace IDA_Settings
             {
                 if (string.IsNullOrEmpty(item))
                     continue;
-                string[] listeningParts = item.Split(new char[] { ':' });
+                // The port follows the last ':', since an IPv6 address holds colons too.
+                int colon = item.LastIndexOf(':');
+                string[] listeningParts = colon < 0 ? new[] { item } : new[] { item.Substring(0, colon), item.Substring(colon + 1) };
 
                 if (2 == listeningParts.Length)
                 {
@@ -820,8 +828,8 @@ namespace IDA_Settings
 
         /// <summary>
         /// Runs on a worker thread and uses the shared m_Service, which the timer also refreshes on
-        /// the UI thread. WaitForStatus is given no timeout, so a service that never reaches the
-        /// target state keeps the worker and the modal form waiting.
+        /// the UI thread. A service that does not reach the target state within SERVICE_TIMEOUT
+        /// fails the operation.
         /// </summary>
         private void ManageServiceWorker(object sender, DoWorkEventArgs e)
         {
@@ -841,7 +849,7 @@ namespace IDA_Settings
 
                         serviceWorker.ReportProgress(50);
 
-                        m_Service.WaitForStatus(ServiceControllerStatus.Running);
+                        m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
 
                         serviceWorker.ReportProgress(100);
                         break;
@@ -850,7 +858,7 @@ namespace IDA_Settings
 
                         serviceWorker.ReportProgress(50);
 
-                        m_Service.WaitForStatus(ServiceControllerStatus.Stopped);
+                        m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
 
                         serviceWorker.ReportProgress(100);
                         break;
@@ -862,7 +870,7 @@ namespace IDA_Settings
 
                         serviceWorker.ReportProgress(25);
 
-                        m_Service.WaitForStatus(ServiceControllerStatus.Stopped);
+                        m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
 
                         serviceWorker.ReportProgress(50);
 
@@ -870,7 +878,7 @@ namespace IDA_Settings
 
                         serviceWorker.ReportProgress(75);
 
-                        m_Service.WaitForStatus(ServiceControllerStatus.Running);
+                        m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
 
                         serviceWorker.ReportProgress(100);
                         break;
@@ -1017,13 +1025,15 @@ namespace IDA_Settings
                 SaveFileConfig();
 				
 				m_Service.Stop();
-                m_Service.WaitForStatus(ServiceControllerStatus.Stopped);
+                m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
 
                 m_Service.Start();
-                m_Service.WaitForStatus(ServiceControllerStatus.Running);
+                m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
             }
-            catch
+            catch (Exception exp)
             {
+                AnotarLogger.ErrorException("Method: 'Void ButtonOK_Click(Object, EventArgs)'. Failed to restart service.", exp);
+                MessageBox.Show("Failed to restart service.", "Service error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -1296,13 +1306,22 @@ namespace IDA_Settings
         /// </summary>
         private void m_serviceStatus_Elapsed(object sender, EventArgs e)
         {
-            m_Service.Refresh();
+            try
+            {
+                m_Service.Refresh();
 
-            toolStripStatusLabel1.Text = "Agent service " + m_Service.Status.ToString().ToLower();
+                toolStripStatusLabel1.Text = "Agent service " + m_Service.Status.ToString().ToLower();
 
-            startToolStripMenuItem.Enabled = m_Service.Status == ServiceControllerStatus.Stopped;
-            stopToolStripMenuItem.Enabled = m_Service.Status == ServiceControllerStatus.Running;
-            restartToolStripMenuItem.Enabled = m_Service.Status == ServiceControllerStatus.Running;
+                startToolStripMenuItem.Enabled = m_Service.Status == ServiceControllerStatus.Stopped;
+                stopToolStripMenuItem.Enabled = m_Service.Status == ServiceControllerStatus.Running;
+                restartToolStripMenuItem.Enabled = m_Service.Status == ServiceControllerStatus.Running;
+            }
+            catch (InvalidOperationException)
+            {
+                // A service that is not installed throws on every tick; that is shown, not raised.
+                toolStripStatusLabel1.Text = "Agent service not found";
+                startToolStripMenuItem.Enabled = stopToolStripMenuItem.Enabled = restartToolStripMenuItem.Enabled = false;
+            }
         }
 
         /// <summary>

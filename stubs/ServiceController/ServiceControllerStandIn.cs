@@ -49,10 +49,18 @@ namespace System.ServiceProcess
                 kill.WaitForExit();
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        /// <summary>
+        /// Throws when the status is not reached in time, as the framework's does.
+        /// </summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
+            var watch = Stopwatch.StartNew();
             for (Refresh(); Status != desiredStatus; Refresh())
+            {
+                if (watch.Elapsed > timeout)
+                    throw new TimeoutException($"Service {ServiceName} did not reach {desiredStatus}");
                 Thread.Sleep(250);
+            }
         }
 
         /// <summary>

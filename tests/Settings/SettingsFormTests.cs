@@ -122,6 +122,17 @@ namespace IDA.Tests.Settings
             WriteConfig(Settings());
             WithForm(form => Call(form, "SaveFileConfig"));
             Assert.Equal(Settings().OrderBy(x => x.Key), ReadConfig().OrderBy(x => x.Key));
+
+            // A file without a key gets a new random one, not a fixed one.
+            var settings = Settings();
+            settings.Remove("encryption");
+            WriteConfig(settings);
+            WithForm(form => Call(form, "SaveFileConfig"));
+            var key = ReadConfig()["encryption"];
+            WriteConfig(settings);
+            WithForm(form => Call(form, "SaveFileConfig"));
+            Assert.Matches("^[0-9A-F]{64}$", key);
+            Assert.NotEqual(key, ReadConfig()["encryption"]);
         }
 
         [Fact]
@@ -146,6 +157,17 @@ namespace IDA.Tests.Settings
             });
             Assert.Equal("-10.0.0.1-10.0.0.9;+10.1.2.3;-192.168.5.0/24", ReadConfig()["filteredIP"]);
             Assert.Equal(";Printer;Office", ReadConfig()["filteredIPComments"]);
+
+            // The comments are put right only once every key is read, so later keys keep their values.
+            var first = new Dictionary<string, string> { ["filteredIP"] = "-10.99.0.0/16;+10.1.2.3", ["filteredIPComments"] = "Guests" };
+            foreach (var setting in Settings().Where(x => !first.ContainsKey(x.Key)))
+                first.Add(setting.Key, setting.Value);
+            WriteConfig(first);
+            WithForm(form => { });
+            Assert.Equal("Guests;", ReadConfig()["filteredIPComments"]);
+            Assert.Equal("36000", ReadConfig()["timeout"]);
+            Assert.Equal("svc*@corp.example", ReadConfig()["excludedUsers"]);
+            Assert.Equal("dc02;dc03", ReadConfig()["remoteMonitors"]);
         }
 
         [Fact]
@@ -159,6 +181,9 @@ namespace IDA.Tests.Settings
                 Field<TextBox>(form, "textBoxListeningIP").Text = "127.0.0.2";
                 Field<TextBox>(form, "textBoxListeningPort").Text = "9998";
                 Click(form, "ButtonListeningAdd_Click");
+                Field<TextBox>(form, "textBoxListeningIP").Text = "::1";
+                Field<TextBox>(form, "textBoxListeningPort").Text = "9997";
+                Click(form, "ButtonListeningAdd_Click");
                 Field<TextBox>(form, "textBoxExcludedUsers").Text = "backup@corp.example";
                 Click(form, "ButtonExcludedUsersAdd_Click");
                 var excluded = Field<ListView>(form, "listViewExcludedUsers");
@@ -167,9 +192,10 @@ namespace IDA.Tests.Settings
                 Click(form, "ButtonExcludedUsersRemove_Click");
                 Call(form, "SaveFileConfig");
             });
+            WithForm(form => Call(form, "SaveFileConfig"));
             var saved = ReadConfig();
             Assert.Equal("127.0.0.1;10.0.0.0/8;192.168.1.7/24", saved["allowedIP"]);
-            Assert.Equal("127.0.0.1:9999;127.0.0.2:9998;", saved["listeningIP"]);
+            Assert.Equal("127.0.0.1:9999;127.0.0.2:9998;::1:9997;", saved["listeningIP"]);
             Assert.Equal("backup@corp.example", saved["excludedUsers"]);
         }
 
