@@ -34,19 +34,13 @@ namespace IDA
             _allowedNetworks = new List<IPNetwork>();
             _listeningIPAddresses = new Dictionary<IPAddress, int>();
             _server = new List<cOSListener>();
-            m_encrypKey = new byte[]
-            {
-                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
-                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
-                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
-                0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
-            };
+            m_encrypKey = null; // set only from the encryption setting
             try
             {
                 if (!EventLog.SourceExists(_eventLogSource))
                 {
                     ConsoleHelper.InfoLine("Creating event source IDA in Application events");
-                    EventLog.CreateEventSource(IDA.Instance.EventLogSource, "Application");
+                    EventLog.CreateEventSource(_eventLogSource, "Application");
                 }
             }
             catch (Exception ex)
@@ -155,9 +149,9 @@ namespace IDA
             }
             catch (Exception e)
             {
-                EventLog.WriteEntry("IDA", e.ToString(), EventLogEntryType.Information);
+                EventLog.WriteEntry("IDA", e.ToString(), EventLogEntryType.Error);
                 Console.WriteLine(e);
-                this.OnStop();
+                this.Stop();
             }
 
         }
@@ -212,6 +206,11 @@ namespace IDA
                     {
                         verbose = true;
                         ConsoleHelper.Verbose = true;
+                    }
+
+                    if (s != null && s.ToLower() == "sim")
+                    {
+                        sim = true;
                     }
 
                 }

@@ -55,6 +55,7 @@ namespace IDA
                     String command = Console.ReadLine();
                     switch (command)
                     {
+                        case null: // end of input
                         case "quit":
                         ida.Stop();
                         done = true;

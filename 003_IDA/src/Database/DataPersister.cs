@@ -54,7 +54,7 @@ namespace IDA.Database
             catch (System.Exception e)
             {
                 ConsoleHelper.ErrorLine(e.ToString());
-                System.Diagnostics.EventLog.WriteEntry(IDA.Instance.EventLogSource, e.ToString(), System.Diagnostics.EventLogEntryType.Information);
+                System.Diagnostics.EventLog.WriteEntry(IDA.Instance.EventLogSource, e.ToString(), System.Diagnostics.EventLogEntryType.Error);
                 throw;
             }
         }
@@ -242,7 +242,7 @@ namespace IDA.Database
                             user.Timeout = userInfo.Timeout;
                             // Copies the list so the persisted collection is not the caller's
                             // instance.
-                            user.Groups = new List<string>(userInfo.Groups);
+                            user.Groups = new List<string>(userInfo.Groups ?? new List<string>());
                             user.Timestamp = currentDt;
                             // Log Update
                             ConsoleHelper.InfoLine("DB-Update: " + userInfo.Username + " (" + userInfo.IpAddress.ToString() + ")  Timeout: " + newTimeout);
@@ -310,7 +310,7 @@ namespace IDA.Database
                             user.Username = userInfo.Username;
                             user.IpAddress = userInfo.IpAddress.ToString();
                             user.Timeout = userInfo.Timeout;
-                            user.Groups = new List<string>(userInfo.Groups);
+                            user.Groups = new List<string>(userInfo.Groups ?? new List<string>());
                             user.Timestamp = currentDt;
                             // Log Update
                             ConsoleHelper.InfoLine("DB-Update: " + userInfo.Username + " (" + userInfo.IpAddress.ToString() + ")  Timeout: " + newTimeout);

@@ -46,7 +46,7 @@ namespace IDA.EventMonitor
             catch (System.Diagnostics.Eventing.Reader.EventLogReadingException e)
             {
                 ConsoleHelper.ErrorLine(e.Message);
-                EventLog.WriteEntry(IDA.Instance.EventLogSource, e.ToString(), EventLogEntryType.Information);
+                EventLog.WriteEntry(IDA.Instance.EventLogSource, e.ToString(), EventLogEntryType.Error);
                 throw e;
             }
         }
@@ -61,6 +61,7 @@ namespace IDA.EventMonitor
                 // A new delegate instance removes the earlier handler because delegate equality
                 // compares target and method.
                 m_log.EntryWritten -= new EntryWrittenEventHandler(OnNewEntryWritten);
+                m_log.Dispose();
             }
         }
 
@@ -81,9 +82,10 @@ namespace IDA.EventMonitor
             // The parser expects replacement strings joined by this separator, so it must stay in
             // sync with the parser and with ReadRecentLogs.
             string rawBody = string.Join("#$$#", e.Entry.ReplacementStrings);
-            // Entries are also queued, but nothing here dequeues them.
+            // Each entry is queued while it is handled, and dequeued once it has been.
             logMessages.Enqueue(new LogMessage(id, rawBody));
             HandleLogEvent(id, rawBody);
+            logMessages.Dequeue();
 
         }
 
@@ -107,7 +109,7 @@ namespace IDA.EventMonitor
                     ILogEventEntry evt = null;
                     String rawEvent = string.Join("#$$#", logEvt.ReplacementStrings);
                     long eventId = GetLogEventId(logEvt);
-                    if (m_logParser.TryParseEventLogEntry(eventId, rawEvent, out evt))
+                    if (m_logParser.TryParseEventLogEntry(eventId, rawEvent, out evt) && evt != null)
                     {
                         evt.HandleEvent();
                     }

@@ -74,7 +74,8 @@ namespace IDA.Listener
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry(IDA.Instance.EventLogSource, ex.ToString(), EventLogEntryType.Information);
+                EventLog.WriteEntry(IDA.Instance.EventLogSource, ex.ToString(), EventLogEntryType.Error);
+                throw;
             }
         }
 
@@ -118,7 +119,7 @@ namespace IDA.Listener
                 throw new ArgumentException("username cannot be empty", "username");
             }
 
-            if (String.IsNullOrEmpty(username))
+            if (groups.Count == 0)
             {
                 Error("Ignoring NotifyClients call: groups cannot be empty");
                 throw new ArgumentException("groups cannot be empty", "groups");
@@ -190,12 +191,27 @@ namespace IDA.Listener
 
         private void ListenForClients()
         {
-            m_tcpListener.Start();
+            try
+            {
+                m_tcpListener.Start();
+            }
+            catch (SocketException e)
+            {
+                Error(e);
+                return;
+            }
 
             while (true)
             {
-
-                TcpClient client = m_tcpListener.AcceptTcpClient();
+                TcpClient client;
+                try
+                {
+                    client = m_tcpListener.AcceptTcpClient();
+                }
+                catch (SocketException)
+                {
+                    return; // Stop() closed the listener
+                }
 
                 cOSClient cOSClient = new cOSClient(client, this.m_initKey, m_verboseOutput);
 
@@ -217,7 +233,11 @@ namespace IDA.Listener
             {
                 Thread.CurrentThread.Name = "Client_" + tcpClient.RemoteEndPoint;
 
-                m_allowedNetworks.Exists(n => IPNetwork.Contains(n, tcpClient.RemoteEndPointAddress));
+                if (!m_allowedNetworks.Exists(n => IPNetwork.Contains(n, tcpClient.RemoteEndPointAddress)))
+                {
+                    tcpClient.SendPlaintextString("ERROR: The connection was refused");
+                    throw new Exception("Host is not allowed to connect to this server");
+                }
 
                 if (!tcpClient.Negotiate())
                 {

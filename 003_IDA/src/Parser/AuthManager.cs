@@ -21,10 +21,9 @@ namespace IDA.Parser
         #region Singleton Implementation
 
         /// <summary>
-        /// Created eagerly without calling init, so Instance never reaches its null branch and the
-        /// stored user list is not loaded through it.
+        /// Created by the first use of Instance, which loads the stored user list through init.
         /// </summary>
-        private static AuthManager _instance = new AuthManager();
+        private static AuthManager _instance = null;
         private IList<AwarnessInfo> _loggedInUsers = new List<AwarnessInfo>();
         private List<string> m_excludedUsers = null;
         /// <summary>
@@ -249,9 +248,9 @@ namespace IDA.Parser
 
                 if (loggedInUser != null)
                 {
-                    // Reusing the existing list avoids a directory query, but makes the new entry
-                    // share the same list object.
-                    groups = loggedInUser.Groups;
+                    // Copying the existing list avoids a directory query, and each entry keeps a
+                    // list of its own.
+                    groups = new List<string>(loggedInUser.Groups);
                 }
                 else
                 {
@@ -265,8 +264,8 @@ namespace IDA.Parser
                 info.Groups = groups;
                 info.Timestamp = DateTime.Now;
                 info.Timeout = this.m_timeout;
-                // The entry is added, not replaced, so a second logon from the same user and
-                // address leaves two entries.
+                // A second logon from the same user and address replaces that entry.
+                RemoveEntryAt(logOnEvent);
                 this._loggedInUsers.Add(info);
                 DataPersister.Instance.UpdateDb(info);
                 IDA.Instance.NotifyClients(info.Username, ip, groups, m_timeout, Listener.cOSListener.NotifyAction.TicketGranted);
@@ -383,7 +382,7 @@ namespace IDA.Parser
 
                 if (loggedInUser != null)
                 {
-                    groups = loggedInUser.Groups;
+                    groups = new List<string>(loggedInUser.Groups);
                 }
                 else
                 {
@@ -397,6 +396,7 @@ namespace IDA.Parser
                 info.Groups = groups;
                 info.Timestamp = DateTime.Now;
                 info.Timeout = this.m_timeout;
+                RemoveEntryAt(logOnEvent);
                 this._loggedInUsers.Add(info);
                 DataPersister.Instance.UpdateDb(info);
                 IDA.Instance.NotifyClients(info.Username, ip, groups, m_timeout, Listener.cOSListener.NotifyAction.TicketGranted);
@@ -414,6 +414,14 @@ namespace IDA.Parser
         #endregion
 
         #region private methods
+
+        /// <summary>
+        /// Drops the entry of the event's user at the event's address, if there is one.
+        /// </summary>
+        private void RemoveEntryAt(LogOnEvent logOnEvent)
+        {
+            this._loggedInUsers.Remove(this._loggedInUsers.ToList().Find(u => (VersionHelper.is2k3 ? u.Username.CompareTo(logOnEvent.User) : u.UserSid.CompareTo(logOnEvent.UserSid)) == 0 && u.IpAddress.CompareTo(logOnEvent.Ip) == 0));
+        }
 
         private List<string> GetGroupsForUser(string userName)
         {
@@ -439,9 +447,13 @@ namespace IDA.Parser
                 {
                     // If the user is not found, userPrincipal is null and the exception is caught,
                     // giving an empty list.
-                    foreach (Principal principal in userPrincipal.GetGroups())
+                    using (PrincipalSearchResult<Principal> principals = userPrincipal.GetGroups())
                     {
-                        groups.Add(principal.Name);
+                        foreach (Principal principal in principals)
+                        {
+                            using (principal)
+                                groups.Add(principal.Name);
+                        }
                     }
                 }
             }

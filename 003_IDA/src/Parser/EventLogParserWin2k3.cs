@@ -144,9 +144,8 @@ namespace IDA.Parser
             if (userName.Length > 0 && domainName.Length > 0)
                 userName = userName.ToLower() + "@" +domainName.ToLower();
 
-            // Group is always empty for this format, so callers get membership changes with no
-            // group name.
-            groupName = String.Empty;
+            // The group's name is the first CN of its DN, e.g. "Administrators".
+            groupName = arrGroupName[0].Substring(arrGroupName[0].IndexOf("=") + 1);
 
             return true;
         }

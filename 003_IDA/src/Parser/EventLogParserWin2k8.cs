@@ -238,7 +238,8 @@ namespace IDA.Parser
                 string.IsNullOrEmpty(userSid))
                 return false;
 
-            if (ipAddress.Contains(':'))
+            // Only an IPv4-mapped address ("::ffff:10.0.0.5") is cut to its IPv4 part.
+            if (ipAddress.Contains(':') && ipAddress.Contains('.'))
                 ipAddress = ipAddress.Remove(0, ipAddress.LastIndexOf(':') + 1);
 
             if (user.Contains("@"))

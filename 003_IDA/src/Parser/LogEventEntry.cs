@@ -43,12 +43,11 @@ namespace IDA.Parser
         }
 
         /// <summary>
-        /// The hash uses User case-sensitively while Equals ignores case, so "Bob" and "bob"
-        /// compare equal but can hash differently.
+        /// The hash uses User without case, as Equals does, so "Bob" and "bob" hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            string str = User == null ? "NULL" : User.ToString();
+            string str = User == null ? "NULL" : User.ToLower();
             return (GetType().ToString() + "|" + str).GetHashCode();
         }
     }

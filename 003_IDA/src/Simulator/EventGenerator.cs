@@ -58,16 +58,16 @@ namespace IDA.Simulator
         }
 
         /// <summary>
-        /// Writes a fixed descriptor and fixed payload through a new provider on every call; the
-        /// eventID and message arguments are not used.
+        /// Writes the message as an event with the given id through a provider opened for the call.
         /// </summary>
         protected void WriteToLog(int eventID, string message)
         {
-            var eventProvider = new EventProvider(new Guid("BBA3ADD2-C229-4CDB-AE2B-57EB6966B0C4"));
-            // Event id 4769 is fixed here whatever eventID the caller passes.
-            EventDescriptor descriptor = new EventDescriptor(4769, 1, 16, 2, 0, 0, long.MinValue);
-            bool result = eventProvider.WriteEvent(ref descriptor, new object[] { "InvalidOperationException", "at Stack..Stack..Stack", 645 });
-            Console.WriteLine(result);
+            using (var eventProvider = new EventProvider(new Guid("BBA3ADD2-C229-4CDB-AE2B-57EB6966B0C4")))
+            {
+                EventDescriptor descriptor = new EventDescriptor(eventID, 1, 16, 2, 0, 0, long.MinValue);
+                bool result = eventProvider.WriteEvent(ref descriptor, message);
+                Console.WriteLine(result);
+            }
         }
     }
 }

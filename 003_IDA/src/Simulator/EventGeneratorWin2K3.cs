@@ -35,8 +35,6 @@ Certificate Serial Number:
 Certificate Thumbprint:
 ";
             int eventID = 673;
-            // The message built above does not reach the log, because WriteToLog ignores its
-            // arguments.
             WriteToLog(eventID, message);
             return message;
         }

@@ -275,47 +275,58 @@ namespace IDA.Simulator
             this.domainName = domain.Name;
             string targetGroup = "Domain Users";
             PrincipalContext context = new PrincipalContext(ContextType.Domain, this.domainName);
-            // Reads members of Domain Users in the current domain; a null result only prints an
-            // error, and Run later fails on an empty user list.
-            GroupPrincipal group = GroupPrincipal.FindByIdentity(context, IdentityType.SamAccountName, targetGroup);
-
-            if (group != null)
+            GroupPrincipal group = null;
+            try
             {
-               List<string> principalNames = new List<string>();
+                // Reads members of Domain Users in the current domain; a null result only prints an
+                // error, and Run later fails on an empty user list.
+                group = GroupPrincipal.FindByIdentity(context, IdentityType.SamAccountName, targetGroup);
 
-                foreach (Principal p in group.GetMembers(false))
+                if (group != null)
                 {
-                    var user = p as UserPrincipal;
-                    // Only accounts whose SAM name is four characters or fewer are used.
-                    if (user != null && user.SamAccountName.Length <= 4)
+                   List<string> principalNames = new List<string>();
+
+                    using (PrincipalSearchResult<Principal> members = group.GetMembers(false))
+                    foreach (Principal p in members)
+                    using (p)
                     {
-                        Console.WriteLine(user.SamAccountName + " - " + user.DisplayName);
-                        UserInfo tmp = new UserInfo(user.SamAccountName, user.DisplayName, user.Sid.ToString());
-                        foreach (var ug in user.GetGroups())
+                        var user = p as UserPrincipal;
+                        // Only accounts whose SAM name is four characters or fewer are used.
+                        if (user != null && user.SamAccountName.Length <= 4)
                         {
-                            tmp.Groups.Add(ug.Name);
-                            // Keeps each group name once so random group picks are not skewed by
-                            // how many users share a group.
-                            if (!uniqueGroupNames.Contains(ug.Name))
-                                uniqueGroupNames.Add(ug.Name);
-                        }
-                        this.usersList.Add(tmp);
-                        // Stops at maxUsers; if maxUsers is zero or negative the count never
-                        // equals it and every matching member is loaded.
-                        if (this.usersList.Count == this.maxUsers)
-                        {
-                            break;
+                            Console.WriteLine(user.SamAccountName + " - " + user.DisplayName);
+                            UserInfo tmp = new UserInfo(user.SamAccountName, user.DisplayName, user.Sid.ToString());
+                            using (PrincipalSearchResult<Principal> userGroups = user.GetGroups())
+                            foreach (var ug in userGroups)
+                            using (ug)
+                            {
+                                tmp.Groups.Add(ug.Name);
+                                // Keeps each group name once so random group picks are not skewed by
+                                // how many users share a group.
+                                if (!uniqueGroupNames.Contains(ug.Name))
+                                    uniqueGroupNames.Add(ug.Name);
+                            }
+                            this.usersList.Add(tmp);
+                            // Stops at maxUsers; if maxUsers is zero or negative the count never
+                            // equals it and every matching member is loaded.
+                            if (this.usersList.Count == this.maxUsers)
+                            {
+                                break;
+                            }
                         }
                     }
-                }
 
-                group.Dispose();
-                context.Dispose();
-                Console.WriteLine("Found {0} Active Directory users", this.usersList.Count);
+                    Console.WriteLine("Found {0} Active Directory users", this.usersList.Count);
+                }
+                else
+                {
+                    ConsoleHelper.ErrorLine("\nWe did not find that group in that domain, perhaps the group resides in a different domain?");
+                }
             }
-            else
+            finally
             {
-                ConsoleHelper.ErrorLine("\nWe did not find that group in that domain, perhaps the group resides in a different domain?");
+                group?.Dispose();
+                context.Dispose();
             }
         }
 

@@ -101,7 +101,7 @@ namespace IDA.Utils
                 networks.Clear();
                 ConsoleHelper.WarnLine("Since the allowedIP value in configuration is invalid, IDA will allow connections from all ip addresses.");
 
-                networks.Add(IPNetwork.Parse(IPAddress.Any, IPAddress.Broadcast));
+                networks.Add(IPNetwork.Parse(IPAddress.Any, IPAddress.Any)); // 0.0.0.0/0, every address
             }
 
             return networks;
@@ -163,9 +163,10 @@ namespace IDA.Utils
                 {
                     if (!string.IsNullOrWhiteSpace(ipAddress))
                     {
-                        // An entry without ':' fails when index 1 is read. That jumps to the
-                        // catch, which replaces the whole result.
-                        string[] addresses = ipAddress.Split(':');
+                        // The port follows the last ':', since an IPv6 address holds colons too. An
+                        // entry without ':' fails in Substring. That jumps to the catch, which
+                        // replaces the whole result.
+                        string[] addresses = new[] { ipAddress.Substring(0, ipAddress.LastIndexOf(':')), ipAddress.Substring(ipAddress.LastIndexOf(':') + 1) };
                         addresses[0] = addresses[0].TrimEnd(';');
                         addresses[1] = addresses[1].TrimEnd(';');
                         IPAddress ip;
@@ -213,9 +214,8 @@ namespace IDA.Utils
         {
             get
             {
-                // Adds the network and broadcast addresses to the usable ones, so a /24 with 254
-                // usable gives 256.
-                return _ipnetwork.Usable + 2;
+                // Every address of the network, so a /24 gives 256 and a /32 gives 1.
+                return _ipnetwork.Total;
             }
         }
         public IPAddress this[double i]
