@@ -40,6 +40,7 @@ namespace IDA_Settings
 
         private ServiceController m_Service;   //Instance of the service controller
         private System.Timers.Timer m_serviceStatus;
+        private static readonly TimeSpan SERVICE_TIMEOUT = TimeSpan.FromSeconds(30);  //How long a stop or start may take
 
         private bool unSaved = false;
         
@@ -50,8 +51,10 @@ namespace IDA_Settings
             m_Service = new ServiceController();
             m_Service.ServiceName = "IdentityAwarenessAgent";  //the short name of the service
 
-            // The status label is polled every 5000 ms. AutoReset keeps it repeating.
+            // The status label is polled every 5000 ms. AutoReset keeps it repeating, and the form
+            // as SynchronizingObject runs each poll on the UI thread.
             m_serviceStatus = new System.Timers.Timer();
+            m_serviceStatus.SynchronizingObject = this;
             m_serviceStatus.Elapsed += new System.Timers.ElapsedEventHandler(m_serviceStatus_Elapsed);
             m_serviceStatus.Interval = 5000;
             m_serviceStatus.Enabled = true;
@@ -183,20 +186,26 @@ namespace IDA_Settings
         private void ButtonOK_Click(object sender, EventArgs e)
         {
             // The file is saved before the stop and start so the restarted service reads the new
-            // settings. Any failure in saving, stopping or starting is silently ignored here.
+            // settings. A stopped service is only started. Any failure in saving, stopping or
+            // starting is shown.
             try
             {
                 SaveFileConfig();
 
-                m_Service.Stop();
-                // Waiting for Stopped keeps Start from being issued while the service is still
-                // stopping.
-                m_Service.WaitForStatus(ServiceControllerStatus.Stopped);
+                m_Service.Refresh();
+                if (m_Service.Status != ServiceControllerStatus.Stopped)
+                {
+                    m_Service.Stop();
+                    // Waiting for Stopped keeps Start from being issued while the service is
+                    // still stopping.
+                    m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
+                }
                 m_Service.Start();
-                m_Service.WaitForStatus(ServiceControllerStatus.Running);
+                m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Failed to restart the service: " + ex.Message, "Identity Awareness Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -422,8 +431,16 @@ namespace IDA_Settings
         private void m_serviceStatus_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Refresh is needed because ServiceController caches Status after the first read.
-            m_Service.Refresh();
-            toolStripStatusLabel1.Text = "Agent service " + (m_Service.Status.ToString()).ToLower();
+            try
+            {
+                m_Service.Refresh();
+                toolStripStatusLabel1.Text = "Agent service " + (m_Service.Status.ToString()).ToLower();
+            }
+            catch (InvalidOperationException)
+            {
+                // A service that is not installed throws on every poll.
+                toolStripStatusLabel1.Text = "Agent service not found";
+            }
         }
 
         /// <summary>
@@ -531,11 +548,23 @@ namespace IDA_Settings
         {
             SaveFileConfig();
 
-            // Same order as ButtonOK_Click, but exceptions here are not caught.
-            m_Service.Stop();
-            m_Service.WaitForStatus(ServiceControllerStatus.Stopped);
-            m_Service.Start();
-            m_Service.WaitForStatus(ServiceControllerStatus.Running);
+            // Same order as ButtonOK_Click, which also shows a failure; the form then closes.
+            try
+            {
+                m_Service.Refresh();
+                if (m_Service.Status != ServiceControllerStatus.Stopped)
+                {
+                    m_Service.Stop();
+                    m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
+                }
+                m_Service.Start();
+                m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Failed to restart the service: " + ex.Message, "Identity Awareness Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            Close();
         }
 
         private void exitSubMenu_Click(object sender, EventArgs e)
@@ -582,8 +611,7 @@ namespace IDA_Settings
 
                 KeyValueConfigurationCollection tmpConfigCollection = tmpConfig.AppSettings.Settings;
                 
-                // Unknown keys are ignored. "timeout" is not read back, so the up-down box keeps
-                // its designer value of 600.
+                // Unknown keys are ignored.
                 foreach (KeyValueConfigurationElement tmpConfigItem in tmpConfigCollection)
                 {
                     switch (tmpConfigItem.Key)
@@ -607,6 +635,13 @@ namespace IDA_Settings
                             if (listViewListening != null)
                             {
                                 updateListeningIPs(tmpConfigItem.Value);
+                            }
+                            break;
+                        case "timeout":     //Timeout (convert from seconds to minutes)
+                            int seconds;
+                            if (int.TryParse(tmpConfigItem.Value, out seconds))
+                            {
+                                numericUpDownTimeOut.Value = seconds > 0 ? seconds / 60 : 0;
                             }
                             break;
                         case "TSVIP":
@@ -642,7 +677,9 @@ namespace IDA_Settings
         {
             if (string.IsNullOrEmpty(textBoxEncryption.Text))
             {
-                byte[] key = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] key = new byte[32]; // a new random key
+                using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                    rng.GetBytes(key);
                 textBoxEncryption.Text = Hex2Key(key);
             }
             if (listViewAllowed.Items.Count == 0)
@@ -750,10 +787,10 @@ namespace IDA_Settings
             {
                 if (!string.IsNullOrEmpty(ipPortPair))
                 {
-                    tmpIPPort = ipPortPair.Split(':');
-                    // Only entries that split into exactly two parts are loaded, so an entry whose
-                    // address itself contains ':' is skipped. The port text is taken as stored,
-                    // without parsing.
+                    // The port follows the last ':', since an IPv6 address holds colons too. The
+                    // port text is taken as stored, without parsing.
+                    int colon = ipPortPair.LastIndexOf(':');
+                    tmpIPPort = colon < 0 ? new[] { ipPortPair } : new[] { ipPortPair.Substring(0, colon), ipPortPair.Substring(colon + 1) };
                     if (2 == tmpIPPort.Length)
                     {
                         ListViewItem li = new ListViewItem();
