@@ -373,9 +373,6 @@ namespace IDA.cOS
 				Array.Copy(message, nStart, m_partialCommand, 0, m_partialCommand.Length);
 			}
 
-			if (m_clientCommands.Count == 0)
-				return null;
-
 			return m_clientCommands.Dequeue();
 		}
 
