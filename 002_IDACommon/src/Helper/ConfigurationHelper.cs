@@ -36,7 +36,7 @@ namespace IDA.Common.Helper
         }
 
         /// <summary>
-        /// expands cider notation from string into Networks list
+        /// expands CIDR notation from string into Networks list
         /// </summary>
         /// <param name="networkString"></param>
         /// <returns></returns>
@@ -89,8 +89,8 @@ namespace IDA.Common.Helper
                 byte[] retByte = new byte[(strKey.Length / 2)];
                 for (var i = 0; i < retByte.Length; i++)
                 {
-                    var getKeyArray = new string(new char[] { strKey[i * 2], strKey[(i * 2) + 1] });
-                    retByte[i] = byte.Parse(getKeyArray, System.Globalization.NumberStyles.HexNumber);
+                    var hexPair = new string(new char[] { strKey[i * 2], strKey[(i * 2) + 1] });
+                    retByte[i] = byte.Parse(hexPair, System.Globalization.NumberStyles.HexNumber);
                 }
                 return retByte;
             }
@@ -168,13 +168,11 @@ namespace IDA.Common.Helper
             }
             catch (Exception ex)
             {
-                var message = ex.Message;
-                AnotarLogger.ErrorException(message, ex);
+                AnotarLogger.ErrorException(ex.Message, ex);
                 // One failure discards endpoints already collected, so the result is either the
                 // parsed entries or the default alone.
                 lsListeningIPs.Clear();
-                message = "Since the listeningIP value in configuration is invalid, IDA will allow connections from all ip addresses.";
-                AnotarLogger.Warn(message);
+                AnotarLogger.Warn("Since the listeningIP value in configuration is invalid, IDA will allow connections from all ip addresses.");
             }
             // By default listen 9999 port to all connections
             if (!lsListeningIPs.Any())
@@ -208,19 +206,18 @@ namespace IDA.Common.Helper
                         // logged and left out without affecting the rest.
                         if (ipAddress.First() != '+' && ipAddress.First() !='-')
                         {
-                            var message = "Malformed configuration for filtered ip, ignoreing entry: {0}";
-                            AnotarLogger.Error(message, ipAddress);
+                            AnotarLogger.Error("Malformed configuration for filtered ip, ignoreing entry: {0}", ipAddress);
                         }
                         else
                         {
-                            var isAllowIp = ipAddress[0] == '+' ? ActionState.Allow : ActionState.Deny;
+                            var action = ipAddress[0] == '+' ? ActionState.Allow : ActionState.Deny;
                             var strIp = ipAddress.TrimStart('+').TrimStart('-');
                             // Entries IpInRangeNetwork rejects are dropped without a log line, and
                             // rules keep their order from the string; if every entry is rejected
                             // the list is empty, not the fallback.
                             if (!string.IsNullOrEmpty(strIp) && !string.IsNullOrWhiteSpace(strIp) && IpInRangeNetwork(strIp))
                             {
-                                var filteredIP = new FilteredIp(strIp, isAllowIp);
+                                var filteredIP = new FilteredIp(strIp, action);
                                 filteredIpAddresses.Add(filteredIP);
                             }
                         }
@@ -230,11 +227,9 @@ namespace IDA.Common.Helper
             }
             catch (Exception ex)
             {
-                var message = ex.Message;
-                AnotarLogger.ErrorException(message, ex);
+                AnotarLogger.ErrorException(ex.Message, ex);
                 filteredIpAddresses.Clear();
-                message = "Since the filtered IP value in configuration is invalid, IDA will {0} connections from all ip addresses.";
-                AnotarLogger.Warn(message, defaultAction);
+                AnotarLogger.Warn("Since the filtered IP value in configuration is invalid, IDA will {0} connections from all ip addresses.", defaultAction);
                 
                 var actionState = defaultAction == ActionState.Allow ? ActionState.Allow : ActionState.Deny;
                 var filteredIP = new FilteredIp(IPAddress.Any.ToString(), actionState);
@@ -245,7 +240,7 @@ namespace IDA.Common.Helper
 
 
         /// <summary>
-        /// checks if given IP is one of (i.e. SingleIp, RangeOfIp, Ip/cider ) IP
+        /// checks if given IP is one of (i.e. SingleIp, RangeOfIp, Ip/CIDR ) IP
         /// </summary>
         /// <param name="strIp"></param>
         /// <returns></returns>
@@ -257,7 +252,7 @@ namespace IDA.Common.Helper
                 // even if it also holds '/'.
                 if (strIp.Contains('-')) //range of ips
                 {
-                    var ips = strIp.Split('-').ToArray();
+                    var ips = strIp.Split('-');
                     if (ips.Count() != 2)
                     {
                         return false;
@@ -287,9 +282,9 @@ namespace IDA.Common.Helper
                         return false;
                     }
                 }
-                else if (strIp.Contains('/')) //cider notation of ip
+                else if (strIp.Contains('/')) //CIDR notation of ip
                 {
-                    var ips = strIp.Split('/').ToArray();
+                    var ips = strIp.Split('/');
                     if (ips.Count() != 2)
                     {
                         return false;
