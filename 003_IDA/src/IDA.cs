@@ -207,12 +207,12 @@ namespace IDA
             // are served.
             coreListeners.Clear();
 
-            foreach (var listener in settings.ListeningIPAddresses)
+            foreach (var endPoint in settings.ListeningIPAddresses)
             {
                 // Each endpoint gets its own listener sharing the same authentication manager,
                 // encryption key and allowed networks.
-                var iDaClient = new cOSListener(listener, authManager, settings.EncryptionKey, settings.AllowedNetworks);
-                coreListeners.Add(iDaClient);
+                var coreListener = new cOSListener(endPoint, authManager, settings.EncryptionKey, settings.AllowedNetworks);
+                coreListeners.Add(coreListener);
             }
 
             coreListeners.ForEach(x => x.Start());
@@ -295,13 +295,13 @@ namespace IDA
                 configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 if (!System.IO.File.Exists(configuration.FilePath)) // Mono's HasFile is true for a missing file
                 {
-                    AnotarLogger.Fatal($"Method: '{MethodBase.GetCurrentMethod()}'. " + "Failed to open IDA configuration");
+                    AnotarLogger.Fatal($"Method: '{MethodBase.GetCurrentMethod()}'. Failed to open IDA configuration");
                     return false;
                 }
             }
             catch (Exception e)
             {
-                AnotarLogger.FatalException($"Method: '{MethodBase.GetCurrentMethod()}'. " + "Failed to open IDA configuration", e);
+                AnotarLogger.FatalException($"Method: '{MethodBase.GetCurrentMethod()}'. Failed to open IDA configuration", e);
                 return false;
             }
 
@@ -454,19 +454,19 @@ namespace IDA
             }
             catch (ActiveDirectoryOperationException e)
             {
-                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. " + "A call to the active directory service resulted in an error");
+                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. A call to the active directory service resulted in an error");
             }
             catch (ActiveDirectoryServerDownException e)
             {
-                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. " + "The Active directory server is either busy or unavailable");
+                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. The Active directory server is either busy or unavailable");
             }
             catch (ObjectDisposedException e)
             {
-                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. " + "The object is disposed");
+                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. The object is disposed");
             }
             catch (Exception e)
             {
-                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. " + "Unknown error occurred");
+                AnotarLogger.Error(e, $"Method: '{MethodBase.GetCurrentMethod()}'. Unknown error occurred");
             }
 
             // Every error type is logged and swallowed, so the caller always gets a list.

@@ -20,18 +20,17 @@ namespace IDA
             AppDomain.CurrentDomain.UnhandledException += (s, e) =>
             {
                 var AnotarLogger = LogManager.GetLogger("IDA.Program");
-                AnotarLogger.FatalException("Method: 'Void Main(String[])'. " + "Unhandled exception occured", e.ExceptionObject as Exception);
+                AnotarLogger.FatalException("Method: 'Void Main(String[])'. Unhandled exception occured", e.ExceptionObject as Exception);
                 LogManager.Shutdown();
             };
             Console.SetOut(Console.Out);
 
-            string settingspars = null;
+            string mode = null;
             if (args.Length > 0)
             {
-                settingspars = args[0];
-                settingspars = settingspars.TrimStart('-', '/');
+                mode = args[0].TrimStart('-', '/');
             }
-            if (settingspars?.ToLower() == "debug")
+            if (mode?.ToLower() == "debug")
             {
                 Console.WriteLine("[DEBUG]");
                 // Sets the NLog global context value debugOutput, which the logging configuration

@@ -95,23 +95,22 @@ namespace IDA.Authentication
                     return;
                 }
 
-                List<UserLoginInfo> effectedUsers;
+                List<UserLoginInfo> affectedUsers;
                 // Takes a snapshot under the lock and then runs the directory lookups outside it,
                 // so slow queries do not block other events.
                 lock (loggedInUsersLockObject)
                 {
-                    effectedUsers = loggedInUsers.Where(u => string.Equals(u.Account.SID, groupEvent.Sid, StringComparison.InvariantCultureIgnoreCase)
+                    affectedUsers = loggedInUsers.Where(u => string.Equals(u.Account.SID, groupEvent.Sid, StringComparison.InvariantCultureIgnoreCase)
                                                              || u.Groups.Any(g => string.Equals(g.SID, groupEvent.Sid, StringComparison.InvariantCultureIgnoreCase))).ToList();
                 }
 
-                if (!effectedUsers.Any())
+                if (!affectedUsers.Any())
                 {
-                    string description = $"No user to change for group changes of group: {groupEvent.Name}, domain: {groupEvent.Domain}, effected UserID {groupEvent.Sid}";
-                    AnotarLogger.Debug(description);
+                    AnotarLogger.Debug($"No user to change for group changes of group: {groupEvent.Name}, domain: {groupEvent.Domain}, effected UserID {groupEvent.Sid}");
                 }
 
 
-                effectedUsers.ForEach(x =>
+                affectedUsers.ForEach(x =>
                 {
                     List<GroupInfo> groups = helper.GetUserGroups(x.Account.FullName, x.Account.Domain).ToList();
 
@@ -187,7 +186,7 @@ namespace IDA.Authentication
                     lock (loggedInUsersLockObject)
                     {
                         // check if user already exists with given ip
-                        UserLoginInfo existingUser = loggedInUsers.ToList().FirstOrDefault(u => u.IpAddress.Equals(logOnEvent.IpAddress));
+                        UserLoginInfo existingUser = loggedInUsers.FirstOrDefault(u => u.IpAddress.Equals(logOnEvent.IpAddress));
 
                         UserLoginInfo user = new UserLoginInfo(account, groupsForUser, logOnEvent.IpAddress, logOnEvent.TimeCreated, UserTimeout);
 
@@ -226,35 +225,35 @@ namespace IDA.Authentication
             }
         }
 
-        public void LogOffUser(UserEvent logOnEvent)
+        public void LogOffUser(UserEvent logOffEvent)
         {
             try
             {
-                if (!IsEventCorrectAndUpdateEventIfNeeded(logOnEvent))
+                if (!IsEventCorrectAndUpdateEventIfNeeded(logOffEvent))
                 {
                     return;
                 }
 
-                if (logOnEvent.IsVirtualIp && !TryUpdateUserSid(logOnEvent))
+                if (logOffEvent.IsVirtualIp && !TryUpdateUserSid(logOffEvent))
                 {
-                    AnotarLogger.Warn("Failed to update SID for user: {0}", logOnEvent);
+                    AnotarLogger.Warn("Failed to update SID for user: {0}", logOffEvent);
                 }
 
-                if (logOnEvent.IpAddress != null)
+                if (logOffEvent.IpAddress != null)
                 {
                     lock (loggedInUsersLockObject)
                     {
                         // Matching both address and SID means that a late logoff cannot remove a
                         // newer user who has since taken over the address. If nothing matches,
                         // TryRemoveUser receives null and does nothing.
-                        UserLoginInfo user = loggedInUsers.FirstOrDefault(u => u.IpAddress.Equals(logOnEvent.IpAddress) && string.Equals(u.Account.SID, logOnEvent.Sid, StringComparison.InvariantCultureIgnoreCase));
+                        UserLoginInfo user = loggedInUsers.FirstOrDefault(u => u.IpAddress.Equals(logOffEvent.IpAddress) && string.Equals(u.Account.SID, logOffEvent.Sid, StringComparison.InvariantCultureIgnoreCase));
                         TryRemoveUser(user);
                     }
                 }
             }
             catch (Exception ex)
             {
-                if (AnotarLogger.IsWarnEnabled) AnotarLogger.WarnException($"Failed to log out user. Logout event: {logOnEvent}.", ex);
+                if (AnotarLogger.IsWarnEnabled) AnotarLogger.WarnException($"Failed to log out user. Logout event: {logOffEvent}.", ex);
                 throw;
             }
         }

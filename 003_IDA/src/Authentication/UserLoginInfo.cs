@@ -10,9 +10,9 @@ namespace IDA.Authentication
 {
     public class UserLoginInfo
     {
-        public UserLoginInfo(AccountInfo accont, IEnumerable<GroupInfo> groups, IPAddress ipAddress, DateTime timeStamp, TimeSpan timeout)
+        public UserLoginInfo(AccountInfo account, IEnumerable<GroupInfo> groups, IPAddress ipAddress, DateTime timeStamp, TimeSpan timeout)
         {
-            Account = accont;
+            Account = account;
             Groups = groups;
             IpAddress = ipAddress;
             Timestamp = timeStamp;

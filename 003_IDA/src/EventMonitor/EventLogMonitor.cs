@@ -60,7 +60,7 @@ namespace IDA.EventMonitor
         private readonly List<LogWatcherInfo> logWatchers = new List<LogWatcherInfo>();
         /// <summary>
         /// Set to 10000 ms and made one-shot in the constructor, so it fires once per Start;
-        /// ReconnectTimer restarts it after each failed attempt.
+        /// ReconnectTimer_Elapsed restarts it after each failed attempt.
         /// </summary>
         private readonly Timer reconnectTimer = new Timer(10000d);
 
@@ -79,7 +79,7 @@ namespace IDA.EventMonitor
             this.remoteServer = null;
 
             this.reconnectTimer.AutoReset = false;
-            this.reconnectTimer.Elapsed += ReconnectTimer;
+            this.reconnectTimer.Elapsed += ReconnectTimer_Elapsed;
         }
         
         public void Start()
@@ -142,7 +142,7 @@ namespace IDA.EventMonitor
                 // On any failure the watchers built so far are disposed and IsRunning is reset, so
                 // a later Start can try again; the exception is still rethrown.
                 ClearLogWatchers();
-                AnotarLogger.FatalException("Method: 'Void Start()'. " + "Failed to initialize log monitor", e);
+                AnotarLogger.FatalException("Method: 'Void Start()'. Failed to initialize log monitor", e);
                 lock (this.eventMonitorLock)
                 {
                     this.IsRunning = false;
@@ -156,7 +156,7 @@ namespace IDA.EventMonitor
         {
             ClearLogWatchers();
 
-            this.reconnectTimer.Elapsed -= ReconnectTimer;
+            this.reconnectTimer.Elapsed -= ReconnectTimer_Elapsed;
             this.reconnectTimer.Dispose();
         }
 
@@ -197,7 +197,7 @@ namespace IDA.EventMonitor
                         query.Session = session;
                     }
 
-                    AnotarLogger.Debug("Method: 'Void ReadRecentLogs()'. " + "Querying the " + logQuery.LogSource + " channel event log");
+                    AnotarLogger.Debug("Method: 'Void ReadRecentLogs()'. Querying the " + logQuery.LogSource + " channel event log");
                     try
                     {
                         using (var logReader = new EventLogReader(query))
@@ -219,7 +219,7 @@ namespace IDA.EventMonitor
                     {
                         // A missing log is skipped; the events of the other queries are still
                         // replayed.
-                        AnotarLogger.WarnException("Method: 'Void ReadRecentLogs()'. " + "Failed to query the event log!", e);
+                        AnotarLogger.WarnException("Method: 'Void ReadRecentLogs()'. Failed to query the event log!", e);
                     }
                 }
 
@@ -277,7 +277,7 @@ namespace IDA.EventMonitor
             {
                 if (e?.EventException != null)
                 {
-                    AnotarLogger.InfoException("Method: 'Void EventLogEventRead(Object, EventRecordWrittenEventArgs)'. " + "Failed get logs", e.EventException);
+                    AnotarLogger.InfoException("Method: 'Void EventLogEventRead(Object, EventRecordWrittenEventArgs)'. Failed get logs", e.EventException);
                 }
 
                 lock (this.eventMonitorLock)
@@ -289,7 +289,7 @@ namespace IDA.EventMonitor
                         return;
                     }
 
-                    AnotarLogger.Warn("Method: 'Void EventLogEventRead(Object, EventRecordWrittenEventArgs)'. " + "Remote monitor for computer {0} disconnected", this.remoteServer);
+                    AnotarLogger.Warn("Method: 'Void EventLogEventRead(Object, EventRecordWrittenEventArgs)'. Remote monitor for computer {0} disconnected", this.remoteServer);
 
                     // Closing the gate holds new events until the reconnect's ReadRecentLogs has
                     // replayed what was missed.
@@ -300,7 +300,7 @@ namespace IDA.EventMonitor
             }
         }
 
-        private void ReconnectTimer(object sender, ElapsedEventArgs e)
+        private void ReconnectTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             lock (this.eventMonitorLock)
             {
@@ -320,7 +320,7 @@ namespace IDA.EventMonitor
 
                 this.reconnectTimer.Start();
                 // The interval is in milliseconds, so 10000 is logged as 10 seconds.
-                AnotarLogger.Debug("Method: 'Void ReconnectTimer(Object, ElapsedEventArgs)'. " + "Trying to reconnect remote monitor for computer {0} in {1} seconds", this.remoteServer,
+                AnotarLogger.Debug("Method: 'Void ReconnectTimer_Elapsed(Object, ElapsedEventArgs)'. Trying to reconnect remote monitor for computer {0} in {1} seconds", this.remoteServer,
                     this.reconnectTimer.Interval / 1000);
             }
         }
@@ -331,13 +331,13 @@ namespace IDA.EventMonitor
         /// </summary>
         private bool Connect()
         {
-            AnotarLogger.Debug("Method: 'Boolean Connect()'. " + "Trying to connect remote monitor for computer {0}", this.remoteServer);
+            AnotarLogger.Debug("Method: 'Boolean Connect()'. Trying to connect remote monitor for computer {0}", this.remoteServer);
 
             try
             {
                 this.logWatchers.ForEach(CheckStateOfWatcher);
 
-                AnotarLogger.Info("Method: 'Boolean Connect()'. " + "Successfully connected remote monitor for computer {0}", 
+                AnotarLogger.Info("Method: 'Boolean Connect()'. Successfully connected remote monitor for computer {0}", 
                     this.remoteServer);
 
                 ReadRecentLogs();

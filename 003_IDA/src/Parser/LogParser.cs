@@ -72,7 +72,7 @@ namespace IDA.Parser
         /// login event and 104 produces a logout.
         /// </summary>
         private const int TSVIPAssignedId = 103;
-        private const int TSVIPreleasedId = 104;
+        private const int TSVIPReleasedId = 104;
 
         /// <summary>
         /// Only these IDs are accepted by TryParseGroupChangeEvent; any other ID returns false
@@ -174,8 +174,7 @@ namespace IDA.Parser
             }
             catch (Exception e)
             {
-                var message = "Failed to parse group change event";
-                AnotarLogger.ErrorException(message, e);
+                AnotarLogger.ErrorException("Failed to parse group change event", e);
 
                 return false;
             }
@@ -189,7 +188,7 @@ namespace IDA.Parser
                 // Dispatch is by event ID alone; the virtual IP IDs are ignored when
                 // enableVirtualIp is false, and any unmatched ID leaves user null so the method
                 // returns false.
-                if (enableVirtualIp && eventLog.Id == TSVIPreleasedId)
+                if (enableVirtualIp && eventLog.Id == TSVIPReleasedId)
                 {
                     user = ParseTSVIP(eventLog.ToXml().ParseXmlAndStripNamespace(), eventLog.TimeCreated, false);
                 }
@@ -213,8 +212,7 @@ namespace IDA.Parser
             {
                 // Any exception from XML parsing, SID construction or filter code lands here
                 // whatever the event type; it is logged and the method returns false.
-                const string message = "Failed to parse virtual IP release event";
-                AnotarLogger.ErrorException(message, e);
+                AnotarLogger.ErrorException("Failed to parse virtual IP release event", e);
             }
 
             return false;
@@ -245,7 +243,7 @@ namespace IDA.Parser
                 logQueries.Add(new LogQueryInfo
                 {
                     LogEventQuery = "*[System]",
-                    LogPath = "Microsoft-Windows-TerminalServices-TSAppSrv-TSVIP/Admin",
+                    LogPath = TSVIP_Log + "/Admin",
                     LogSource = TSVIP_Log
                 });
             }
@@ -270,8 +268,8 @@ namespace IDA.Parser
             {
                 logQueries.Add(new LogQueryInfo
                 {
-                    LogEventQuery = LogEventQuery(new[] { TSVIPAssignedId, TSVIPreleasedId }, timeToReadBack),
-                    LogPath = "Microsoft-Windows-TerminalServices-TSAppSrv-TSVIP/Admin",
+                    LogEventQuery = LogEventQuery(new[] { TSVIPAssignedId, TSVIPReleasedId }, timeToReadBack),
+                    LogPath = TSVIP_Log + "/Admin",
                     LogSource = TSVIP_Log
                 });
             }
@@ -294,10 +292,9 @@ namespace IDA.Parser
                 return null;
             }
 
-            var securityEvents = doc.Descendants(SecurityLog);
-            var securityEvent = securityEvents.First();
+            var securityEvent = doc.Descendants(SecurityLog).First();
             // IP Address
-            var ipAddressRaw = doc.Descendants("Param1").ToList()[0].Value;
+            var ipAddressRaw = doc.Descendants("Param1").First().Value;
 
             // Param1 holds the client address, which must pass the same validity and filter rules
             // as a normal logon.
@@ -309,7 +306,7 @@ namespace IDA.Parser
                 return null;
             }
 
-            var user = doc.Descendants("Param4").ToList()[0].Value;
+            var user = doc.Descendants("Param4").First().Value;
             // Any "$" anywhere in the name rejects the event as a service account, for example
             // "HOST01$".
             if (user.Contains("$"))
@@ -323,7 +320,7 @@ namespace IDA.Parser
             // The SID comes from the UserID attribute of the Security element, not from a Param
             // field; a missing attribute gives null and fails the check below.
             var sid = securityEvent.Attribute("UserID")?.Value;
-            var domain = doc.Descendants("Param3").ToList()[0].Value;
+            var domain = doc.Descendants("Param3").First().Value;
 
             var hasContent = !string.IsNullOrWhiteSpace(user) && !string.IsNullOrWhiteSpace(domain) && !string.IsNullOrWhiteSpace(sid);
             if (!hasContent)
@@ -426,8 +423,7 @@ namespace IDA.Parser
                 {
                     // A malformed range entry is logged and skipped rather than failing the event,
                     // so evaluation continues with the next entry.
-                    const string message = "Failed to parse filter ip: ";
-                    AnotarLogger.InfoException($"{message}{filtered.IPAddress}", e);
+                    AnotarLogger.InfoException($"Failed to parse filter ip: {filtered.IPAddress}", e);
                 }
             }
 
@@ -441,8 +437,7 @@ namespace IDA.Parser
         /// </summary>
         private UserEvent ParseLogon(XContainer doc, DateTime? date, bool isGenericLogin)
         {
-            const string message = "Parsing log on event";
-            AnotarLogger.Trace(message);
+            AnotarLogger.Trace("Parsing log on event");
 
             // IP Address
             var ipAddressRaw = doc.Descendants("Data")
@@ -493,8 +488,7 @@ namespace IDA.Parser
 
                 if (securityIdentifier.IsWellKnown(WellKnownSidType.AnonymousSid))
                 {
-                    const string anonymousMessage = "Ignoring anonymous user";
-                    AnotarLogger.Debug(anonymousMessage);
+                    AnotarLogger.Debug("Ignoring anonymous user");
 
                     return null;
                 }

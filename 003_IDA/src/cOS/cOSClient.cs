@@ -118,7 +118,7 @@ namespace IDA.cOS
 					}
 					catch (Exception ex)
 					{
-						AnotarLogger.InfoException("Method: 'Task<IDisposable> WaitForSequentialAccessAsync()'. " + "Semaphore disposed, may be legitimate due to shutdown", ex);
+						AnotarLogger.InfoException("Method: 'Task<IDisposable> WaitForSequentialAccessAsync()'. Semaphore disposed, may be legitimate due to shutdown", ex);
 					}
 				});
 
@@ -266,7 +266,7 @@ namespace IDA.cOS
 				throw new Exception("Expected a client sequence number");
 			}
 
-			AnotarLogger.Debug("Method: 'Byte[] Authenticate()'. " + "Client SEQ: {0}", clientSeqNumber.ToString());
+			AnotarLogger.Debug("Method: 'Byte[] Authenticate()'. Client SEQ: {0}", clientSeqNumber.ToString());
 			//Now the AUTH command KEY should be sent by the client
 			if (clearData.Length < 7 + 32 + i || clearData[i++] != '"' || clearData[i++] != ' ' || clearData[i++] != 'K' || clearData[i++] != 'E' || clearData[i++] != 'Y' || clearData[i++] != ' ' || clearData[i++] != '"')
 			{
@@ -291,7 +291,7 @@ namespace IDA.cOS
 
 			if (clearData[clearData.Length - zeroPadCount - 1] != '"')
 			{
-				AnotarLogger.Warn("Method: 'Byte[] Authenticate()'. " + "Last byte (before all padding zeroes) should be 34 (\") NOT: {0}", clearData[clearData.Length - zeroPadCount - 1].ToString());
+				AnotarLogger.Warn("Method: 'Byte[] Authenticate()'. Last byte (before all padding zeroes) should be 34 (\") NOT: {0}", clearData[clearData.Length - zeroPadCount - 1].ToString());
 			}
 
 			var keyBytes = new byte[64];
@@ -356,12 +356,11 @@ namespace IDA.cOS
 						if (AnotarLogger.IsTraceEnabled)
 						{
 							if (nStart > 0)
-								AnotarLogger.Trace("Method: 'Byte[] ReadCommand()'. " + "message[nStart-1]: {0}, message[nStart]: {1}", new byte[] { message[nStart - 1], message[nStart] });
+								AnotarLogger.Trace("Method: 'Byte[] ReadCommand()'. message[nStart-1]: {0}, message[nStart]: {1}", new byte[] { message[nStart - 1], message[nStart] });
 							else
-								AnotarLogger.Trace("Method: 'Byte[] ReadCommand()'. " + "message[nStart]: {0}", message[nStart]);
+								AnotarLogger.Trace("Method: 'Byte[] ReadCommand()'. message[nStart]: {0}", message[nStart]);
 							var encoding = new UTF8Encoding();
-							var r_message = encoding.GetString(nData);
-							AnotarLogger.Trace("Method: 'Byte[] ReadCommand()'. " + "Added command to queue: {0}", r_message);
+							AnotarLogger.Trace("Method: 'Byte[] ReadCommand()'. Added command to queue: {0}", encoding.GetString(nData));
 						}
 						nCurrent++;
 						nStart = nCurrent;
@@ -411,7 +410,7 @@ namespace IDA.cOS
 
 		internal void SendPlaintextString(String message)
 		{
-			AnotarLogger.Trace("Method: 'Void SendPlaintextString(String)'. " + "Sending message to client: {0}", message);
+			AnotarLogger.Trace("Method: 'Void SendPlaintextString(String)'. Sending message to client: {0}", message);
 
 			if (m_phase == ProtocolPhase.Main)
 				throw new Exception("Plaintext message can only be sent while negotiating with client");
@@ -474,7 +473,7 @@ namespace IDA.cOS
 					aesAlg.Clear();
 			}
 
-			var result = new UTF8Encoding();
+			var encoding = new UTF8Encoding();
 			var cipherArray = msEncrypt.ToArray();
 			string base64Converted;
 			if (addTrailingCRLF)
@@ -482,8 +481,7 @@ namespace IDA.cOS
 			else
 				base64Converted = Convert.ToBase64String(cipherArray);
 
-			var toReturn = result.GetBytes(base64Converted);
-			return toReturn;
+			return encoding.GetBytes(base64Converted);
 		}
 
 		public byte[] DecryptBytesFromBytes(byte[] cipherText, bool removeEndQuote)
@@ -497,14 +495,14 @@ namespace IDA.cOS
 
 			//First convert to text and remove client \" and \r\n
 			var encoding = new UTF8Encoding();
-			var stream = encoding.GetString(cipherText);
+			var base64Text = encoding.GetString(cipherText);
 			if (removeEndQuote)
-				stream = stream.Remove(stream.Length - 3);
+				base64Text = base64Text.Remove(base64Text.Length - 3);
 			else
-				stream = stream.Remove(stream.Length - 2);
+				base64Text = base64Text.Remove(base64Text.Length - 2);
 
 			//The incoming cipherText has been Base64 encoded, convert to memory stream
-			var cipherTextConverted = Convert.FromBase64String(stream);
+			var cipherTextConverted = Convert.FromBase64String(base64Text);
 
 			// Declare the RijndaelManaged object
 			// used to decrypt the data.
@@ -559,10 +557,9 @@ namespace IDA.cOS
 		public string Decrypt(byte[] cipherText, bool removeEndQuote)
 		{
 			var clearBytes = DecryptBytesFromBytes(cipherText, removeEndQuote);
-			var result = new UTF8Encoding();
+			var encoding = new UTF8Encoding();
 
-			var toReturn = result.GetString(clearBytes);
-			return toReturn;
+			return encoding.GetString(clearBytes);
 		}
 
 		public void QueueSendOperation(Action action)
@@ -594,7 +591,7 @@ namespace IDA.cOS
 			}
 			catch (Exception ex)
 			{
-				AnotarLogger.WarnException("Method: 'Void DisposeInternal()'. " + "Error while closing TCP/IP socket", ex);
+				AnotarLogger.WarnException("Method: 'Void DisposeInternal()'. Error while closing TCP/IP socket", ex);
 			}
 
 			try
@@ -603,7 +600,7 @@ namespace IDA.cOS
 			}
 			catch (Exception ex)
 			{
-				AnotarLogger.ErrorException("Method: 'Void DisposeInternal()'. " + "Unhandled exception while disposing semaphore", ex);
+				AnotarLogger.ErrorException("Method: 'Void DisposeInternal()'. Unhandled exception while disposing semaphore", ex);
 			}
 		}
 
@@ -670,7 +667,7 @@ namespace IDA.cOS
 								}
 								catch (Exception ex)
 								{
-									AnotarLogger.WarnException("Method: 'Void LoopProcessQueuedOperations()'. " + "Error while sending message to core: " + RemoteEndPoint, ex);
+									AnotarLogger.WarnException("Method: 'Void LoopProcessQueuedOperations()'. Error while sending message to core: " + RemoteEndPoint, ex);
 								}
 							}, cancellationTokenSource.Token).ConfigureAwait(false);
 						}
@@ -683,7 +680,7 @@ namespace IDA.cOS
 			}
 			catch (Exception ex)
 			{
-				AnotarLogger.ErrorException("Method: 'Void LoopProcessQueuedOperations()'. " + "Unhandled exception thrown in main processing loop for core: " + RemoteEndPoint, ex);
+				AnotarLogger.ErrorException("Method: 'Void LoopProcessQueuedOperations()'. Unhandled exception thrown in main processing loop for core: " + RemoteEndPoint, ex);
 				Dispose();
 			}
 		}

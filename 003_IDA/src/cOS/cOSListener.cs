@@ -68,8 +68,7 @@ namespace IDA.cOS
 
         public cOSListener(System.Net.IPEndPoint ipEndPoint, AuthenticationManager authenticationManager, byte[] initKey, List<IPNetwork> allowedNetworks)
         {
-            const string message = "Listening on {0}. Allowed networks: {1}";
-            AnotarLogger.Info("Method: 'Void .ctor(IPEndPoint, AuthenticationManager, Byte[], List<IPNetwork>)'. " + message, ipEndPoint, string.Join(", ", allowedNetworks));
+            AnotarLogger.Info("Method: 'Void .ctor(IPEndPoint, AuthenticationManager, Byte[], List<IPNetwork>)'. Listening on {0}. Allowed networks: {1}", ipEndPoint, string.Join(", ", allowedNetworks));
             this.ipEndPoint = ipEndPoint;
             m_initKey = initKey;
             m_allowedNetworks = allowedNetworks;
@@ -84,8 +83,7 @@ namespace IDA.cOS
         /// </summary>
         public void Start()
         {
-            const string message = "Starting cOS Core listener";
-            AnotarLogger.Info("Method: 'Void Start()'. " + message);
+            AnotarLogger.Info("Method: 'Void Start()'. Starting cOS Core listener");
 
             try
             {
@@ -99,8 +97,7 @@ namespace IDA.cOS
             }
             catch (Exception e)
             {
-                const string message2 = "Error occured while starting cOS Core listener.";
-                AnotarLogger.ErrorException("Method: 'Void Start()'. " + message2, e);
+                AnotarLogger.ErrorException("Method: 'Void Start()'. Error occured while starting cOS Core listener.", e);
             }
         }
 
@@ -110,8 +107,7 @@ namespace IDA.cOS
         /// </summary>
         public void Stop()
         {
-            const string message = "Stopping cOS Core listener";
-            AnotarLogger.Debug("Method: 'Void Stop()'. " + message);
+            AnotarLogger.Debug("Method: 'Void Stop()'. Stopping cOS Core listener");
             // The flag is set before the listener is stopped so that the SocketException this
             // causes in AcceptTcpClient is read as a shutdown and ends the accept loop.
             m_stopping = true;
@@ -130,39 +126,33 @@ namespace IDA.cOS
         /// <param name="action">Weither the action is "login / logout"</param>
         public void NotifyClients(String username, IPAddress ip, IEnumerable<String> groups, double timeout, NotifyAction action)
         {
-            const string debugMessage = "Notify Clients - UserName: {0} IP: {1} Groups: {2} Action: {3}";
-            AnotarLogger.Debug("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + debugMessage, username, ip?.ToString(), groups == null ? null : string.Join(", ", groups), action);
+            AnotarLogger.Debug("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. Notify Clients - UserName: {0} IP: {1} Groups: {2} Action: {3}", username, ip?.ToString(), groups == null ? null : string.Join(", ", groups), action);
 
             // Null checks come first so each null argument gets its own ArgumentNullException;
             // every failure is logged and then thrown, so the caller sees the exception.
             if (username == null)
             {
-                const string message = "Ignoring NotifyClients call: Username cannot be null";
-                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + message);
+                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. Ignoring NotifyClients call: Username cannot be null");
                 throw new ArgumentNullException("username");
             }
             if (ip == null)
             {
-                const string message = "Ignoring NotifyClients call: ip cannot be null";
-                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + message);
+                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. Ignoring NotifyClients call: ip cannot be null");
                 throw new ArgumentNullException("ip");
             }
             if (groups == null)
             {
-                const string message = "Ignoring NotifyClients call: groups cannot be null";
-                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + message);
+                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. Ignoring NotifyClients call: groups cannot be null");
                 throw new ArgumentNullException("groups");
             }
             if (String.IsNullOrEmpty(username))
             {
-                const string message = "Ignoring NotifyClients call: username cannot be empty";
-                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + message);
+                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. Ignoring NotifyClients call: username cannot be empty");
                 throw new ArgumentException("username cannot be empty", "username");
             }
             if (!groups.Any())
             {
-                const string message = "Ignoring NotifyClients call: groups cannot be empty";
-                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + message);
+                AnotarLogger.Error("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. Ignoring NotifyClients call: groups cannot be empty");
                 throw new ArgumentException("groups cannot be empty", "groups");
             }
 
@@ -180,25 +170,25 @@ namespace IDA.cOS
                 }
                 groupList = groupList.TrimEnd(',');
 
-                String action2;
+                String actionText;
                 // Only TicketGranted and TicketGrantedRenew map to LOGIN; every other NotifyAction
                 // value is sent as LOGOUT.
                 switch (action)
                 {
                     case NotifyAction.TicketGranted:
                     case NotifyAction.TicketGrantedRenew:
-                        action2 = "LOGIN";
+                        actionText = "LOGIN";
                         break;
 
                     default:
-                        action2 = "LOGOUT";
+                        actionText = "LOGOUT";
                         break;
                 }
 
                 // Template with three placeholders: %%USER%% and %%GRP%% are filled per part by
                 // UpdateMessage, while %%SEQNO%% is filled per peer inside the queued delegate
                 // because each peer keeps its own state sequence.
-                String strRawMessage = "NOTIFY %%SEQNO%% " + action2 + " %%USER%% \"" + username + "\" %%GRP%% ";
+                String strRawMessage = "NOTIFY %%SEQNO%% " + actionText + " %%USER%% \"" + username + "\" %%GRP%% ";
                 strRawMessage += " IP \"" + ip.ToString() + "\" TMOUT \"" + timeout.ToString() + "\"";
 
                 foreach (cOSClient clientCopy in m_clients)    // notify each
@@ -228,8 +218,7 @@ namespace IDA.cOS
                             }
                             catch (Exception ex)
                             {
-                                string exMessage = ex.Message;
-                                AnotarLogger.WarnException("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + exMessage, ex);
+                                AnotarLogger.WarnException("Method: 'Void NotifyClients(String, IPAddress, IEnumerable<String>, Double, NotifyAction)'. " + ex.Message, ex);
                             }
                         }
                     });
@@ -246,8 +235,7 @@ namespace IDA.cOS
             if (client == null)
                 return;
 
-            const string message = "Client #{0} {1} entered the \"main\" phase";
-            AnotarLogger.Debug("Method: 'Void OnClientAdded(Object, EventArgs)'. " + message, m_clients.Count.ToString(), client.RemoteEndPoint);
+            AnotarLogger.Debug("Method: 'Void OnClientAdded(Object, EventArgs)'. Client #{0} {1} entered the \"main\" phase", m_clients.Count.ToString(), client.RemoteEndPoint);
         }
 
         private void OnClientRemoved(object sender, EventArgs e)
@@ -264,8 +252,7 @@ namespace IDA.cOS
                 strRemoteEP = client.RemoteEndPoint;
             }
 
-            const string message = "Client {0} disconnected";
-            AnotarLogger.Info("Method: 'Void OnClientRemoved(Object, EventArgs)'. " + message, strRemoteEP);
+            AnotarLogger.Info("Method: 'Void OnClientRemoved(Object, EventArgs)'. Client {0} disconnected", strRemoteEP);
         }
 
         private void ListenForClients()
@@ -278,7 +265,7 @@ namespace IDA.cOS
             }
             catch (SocketException e)
             {
-                AnotarLogger.ErrorException("Method: 'Void ListenForClients()'. " + "Failed to listen on " + ipEndPoint, e);
+                AnotarLogger.ErrorException("Method: 'Void ListenForClients()'. Failed to listen on " + ipEndPoint, e);
                 return;
             }
 
@@ -287,13 +274,12 @@ namespace IDA.cOS
                 try
                 {
                     //blocks until a client has connected to the server
-                    TcpClient tcpC = m_tcpListener.AcceptTcpClient();
+                    TcpClient tcpClient = m_tcpListener.AcceptTcpClient();
                     // Each accepted connection gets its own cOSClient with m_initKey before any
                     // admission check. It is then handed to the thread pool so the loop can return
                     // to AcceptTcpClient at once.
-                    var client = new cOSClient(tcpC, m_initKey);
-                    const string message = "Client {0} connected";
-                    AnotarLogger.Info("Method: 'Void ListenForClients()'. " + message, client.RemoteEndPoint);
+                    var client = new cOSClient(tcpClient, m_initKey);
+                    AnotarLogger.Info("Method: 'Void ListenForClients()'. Client {0} connected", client.RemoteEndPoint);
                     // The delegate is async, so QueueUserWorkItem cannot observe its exceptions;
                     // the try inside catches anything HandleClientCommunication throws, logs it
                     // with the remote address and closes the connection.
@@ -304,13 +290,12 @@ namespace IDA.cOS
                         {
                             // Captured before the handler runs so the error log below still has
                             // the address.
-                            ip = tcpC.Client?.RemoteEndPoint.ToString();
+                            ip = tcpClient.Client?.RemoteEndPoint.ToString();
                             await HandleClientCommunication(client).ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
-                            string exMessage = "Unhandled exception while communicating with client: " + ip;
-                            AnotarLogger.ErrorException("Method: 'Void ListenForClients()'. " + exMessage, ex);
+                            AnotarLogger.ErrorException("Method: 'Void ListenForClients()'. Unhandled exception while communicating with client: " + ip, ex);
                             client.Close();
                         }
                     });
@@ -321,13 +306,11 @@ namespace IDA.cOS
                     // otherwise the error is logged and accepting continues.
                     if (m_stopping)
                     {
-                        const string message2 = "Shutting down, m_stopping set to true";
-                        AnotarLogger.TraceException("Method: 'Void ListenForClients()'. " + message2, e);
+                        AnotarLogger.TraceException("Method: 'Void ListenForClients()'. Shutting down, m_stopping set to true", e);
                         return;
                     }
 
-                    const string message3 = "Socket exception occured while trying to establish communication with client.";
-                    AnotarLogger.WarnException("Method: 'Void ListenForClients()'. " + message3, e);
+                    AnotarLogger.WarnException("Method: 'Void ListenForClients()'. Socket exception occured while trying to establish communication with client.", e);
                 }
             }
         }
@@ -377,8 +360,7 @@ namespace IDA.cOS
                     m_clients.Remove(client);
                 }
 
-                const string message = "Unhandled exception thrown while handling incoming connection";
-                AnotarLogger.ErrorException("Method: 'Task HandleClientCommunication(cOSClient)'. " + message, e);
+                AnotarLogger.ErrorException("Method: 'Task HandleClientCommunication(cOSClient)'. Unhandled exception thrown while handling incoming connection", e);
                 return;
             }
 
@@ -406,30 +388,25 @@ namespace IDA.cOS
                     {
                         if (m_stopping)
                         {
-                            const string mesage2 = "Shutting down, m_stopping set to true";
-                            AnotarLogger.TraceException("Method: 'Task HandleClientCommunication(cOSClient)'. " + mesage2, e);
+                            AnotarLogger.TraceException("Method: 'Task HandleClientCommunication(cOSClient)'. Shutting down, m_stopping set to true", e);
                             break;
                         }
 
-                        const string message3 = "I/O error when reading/handling commands.";
-                        AnotarLogger.WarnException("Method: 'Task HandleClientCommunication(cOSClient)'. " + message3, e);
+                        AnotarLogger.WarnException("Method: 'Task HandleClientCommunication(cOSClient)'. I/O error when reading/handling commands.", e);
                         break;
                     }
                     catch (System.Security.Cryptography.CryptographicException e)
                     {
-                        const string message2 = "AES encryption/decryption failed.";
-                        AnotarLogger.ErrorException("Method: 'Task HandleClientCommunication(cOSClient)'. " + message2, e);
+                        AnotarLogger.ErrorException("Method: 'Task HandleClientCommunication(cOSClient)'. AES encryption/decryption failed.", e);
                         break;
                     }
                     catch (ParseCommandException e)
                     {
-                        const string message2 = "Parsing of command failed.";
-                        AnotarLogger.ErrorException("Method: 'Task HandleClientCommunication(cOSClient)'. " + message2, e);
+                        AnotarLogger.ErrorException("Method: 'Task HandleClientCommunication(cOSClient)'. Parsing of command failed.", e);
                     }
                     catch (Exception e)
                     {
-                        const string message2 = "Error when reading/handling commands.";
-                        AnotarLogger.WarnException("Method: 'Task HandleClientCommunication(cOSClient)'. " + message2, e);
+                        AnotarLogger.WarnException("Method: 'Task HandleClientCommunication(cOSClient)'. Error when reading/handling commands.", e);
                         break;
                     }
                 }
@@ -606,8 +583,7 @@ namespace IDA.cOS
 
                         strGrpList = strGrpList.Substring(0, iDelimLast);
 
-                        const string message = "Some groups have been cut of. Upgrade to a newer cOS Core to avoid this happening.";
-                        AnotarLogger.Error("Method: 'List<String> BuildMessageForCOS(String, String, Int32)'. " + message);
+                        AnotarLogger.Error("Method: 'List<String> BuildMessageForCOS(String, String, Int32)'. Some groups have been cut of. Upgrade to a newer cOS Core to avoid this happening.");
                     }
                     messageList.Add(UpdateMessage(strInMessage, strGrpList, bFirstMessage));
                 }
