@@ -62,7 +62,7 @@ namespace IDA_Settings
             this.columnExcludedUsers = new System.Windows.Forms.ColumnHeader();
             this.textBoxExcludedUsers = new System.Windows.Forms.TextBox();
             this.buttonExcludedUsersRemove = new System.Windows.Forms.Button();
-            this.tabFilteredIP = new System.Windows.Forms.TabControl();
+            this.tabControlSettings = new System.Windows.Forms.TabControl();
             this.tabPage1 = new System.Windows.Forms.TabPage();
             this.gbGCQuery = new System.Windows.Forms.GroupBox();
             this.cbGCQueryEnabled = new System.Windows.Forms.CheckBox();
@@ -101,7 +101,7 @@ namespace IDA_Settings
             this.stopToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.restartToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.revertSubMenu = new System.Windows.Forms.ToolStripMenuItem();
-            this.saveAndExitSubMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.saveSubMenu = new System.Windows.Forms.ToolStripMenuItem();
             this.exitSubMenu = new System.Windows.Forms.ToolStripMenuItem();
             this.helpToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.aboutToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -113,7 +113,7 @@ namespace IDA_Settings
             ((System.ComponentModel.ISupportInitialize)(this.numericUpDownTimeOut)).BeginInit();
             this.groupBoxAdditional.SuspendLayout();
             this.groupBoxExcludedUsers.SuspendLayout();
-            this.tabFilteredIP.SuspendLayout();
+            this.tabControlSettings.SuspendLayout();
             this.tabPage1.SuspendLayout();
             this.gbGCQuery.SuspendLayout();
             this.tabPage4.SuspendLayout();
@@ -471,18 +471,18 @@ namespace IDA_Settings
             this.buttonExcludedUsersRemove.UseVisualStyleBackColor = true;
             this.buttonExcludedUsersRemove.Click += new System.EventHandler(this.ButtonExcludedUsersRemove_Click);
             // 
-            // tabFilteredIP
+            // tabControlSettings
             // 
-            this.tabFilteredIP.Controls.Add(this.tabPage1);
-            this.tabFilteredIP.Controls.Add(this.tabPage4);
-            this.tabFilteredIP.Controls.Add(this.tabPage2);
-            this.tabFilteredIP.Controls.Add(this.tabPage3);
-            this.tabFilteredIP.Controls.Add(this.tabPage5);
-            this.tabFilteredIP.Location = new System.Drawing.Point(0, 27);
-            this.tabFilteredIP.Name = "tabFilteredIP";
-            this.tabFilteredIP.SelectedIndex = 0;
-            this.tabFilteredIP.Size = new System.Drawing.Size(345, 374);
-            this.tabFilteredIP.TabIndex = 9;
+            this.tabControlSettings.Controls.Add(this.tabPage1);
+            this.tabControlSettings.Controls.Add(this.tabPage4);
+            this.tabControlSettings.Controls.Add(this.tabPage2);
+            this.tabControlSettings.Controls.Add(this.tabPage3);
+            this.tabControlSettings.Controls.Add(this.tabPage5);
+            this.tabControlSettings.Location = new System.Drawing.Point(0, 27);
+            this.tabControlSettings.Name = "tabControlSettings";
+            this.tabControlSettings.SelectedIndex = 0;
+            this.tabControlSettings.Size = new System.Drawing.Size(345, 374);
+            this.tabControlSettings.TabIndex = 9;
             // 
             // tabPage1
             // 
@@ -771,7 +771,7 @@ namespace IDA_Settings
             this.cbxDefaultAction.Name = "cbxDefaultAction";
             this.cbxDefaultAction.Size = new System.Drawing.Size(75, 21);
             this.cbxDefaultAction.TabIndex = 1;
-            this.cbxDefaultAction.SelectedIndexChanged += new System.EventHandler(this.Defaultacout_combobox_SelectedIndexChanged);
+            this.cbxDefaultAction.SelectedIndexChanged += new System.EventHandler(this.cbxDefaultAction_SelectedIndexChanged);
             // 
             // filter_label
             // 
@@ -836,7 +836,7 @@ namespace IDA_Settings
             this.fileMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.serviceToolStripMenuItem,
             this.revertSubMenu,
-            this.saveAndExitSubMenu,
+            this.saveSubMenu,
             this.exitSubMenu});
             this.fileMenu.Name = "fileMenu";
             this.fileMenu.Size = new System.Drawing.Size(37, 20);
@@ -881,13 +881,13 @@ namespace IDA_Settings
             this.revertSubMenu.Text = "Revert changes";
             this.revertSubMenu.Click += new System.EventHandler(this.revertSubMenu_Click);
             // 
-            // saveAndExitSubMenu
+            // saveSubMenu
             // 
-            this.saveAndExitSubMenu.Enabled = false;
-            this.saveAndExitSubMenu.Name = "saveAndExitSubMenu";
-            this.saveAndExitSubMenu.Size = new System.Drawing.Size(154, 22);
-            this.saveAndExitSubMenu.Text = "Save";
-            this.saveAndExitSubMenu.Click += new System.EventHandler(this.saveAndExitSubMenu_Click);
+            this.saveSubMenu.Enabled = false;
+            this.saveSubMenu.Name = "saveSubMenu";
+            this.saveSubMenu.Size = new System.Drawing.Size(154, 22);
+            this.saveSubMenu.Text = "Save";
+            this.saveSubMenu.Click += new System.EventHandler(this.saveSubMenu_Click);
             // 
             // exitSubMenu
             // 
@@ -917,7 +917,7 @@ namespace IDA_Settings
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.BackColor = System.Drawing.SystemColors.Control;
             this.ClientSize = new System.Drawing.Size(347, 421);
-            this.Controls.Add(this.tabFilteredIP);
+            this.Controls.Add(this.tabControlSettings);
             this.Controls.Add(this.statusStrip1);
             this.Controls.Add(this.menuStrip1);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
@@ -927,7 +927,7 @@ namespace IDA_Settings
             this.Name = "SettingsForm";
             this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
             this.Text = "Albetro Identity Awareness Agent";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.SettingsForm_Load);
             this.groupBoxEncryption.ResumeLayout(false);
             this.groupBoxEncryption.PerformLayout();
             this.groupBoxAllowed.ResumeLayout(false);
@@ -943,7 +943,7 @@ namespace IDA_Settings
             this.groupBoxAdditional.PerformLayout();
             this.groupBoxExcludedUsers.ResumeLayout(false);
             this.groupBoxExcludedUsers.PerformLayout();
-            this.tabFilteredIP.ResumeLayout(false);
+            this.tabControlSettings.ResumeLayout(false);
             this.tabPage1.ResumeLayout(false);
             this.gbGCQuery.ResumeLayout(false);
             this.gbGCQuery.PerformLayout();
@@ -998,14 +998,14 @@ namespace IDA_Settings
         private System.Windows.Forms.TextBox textBoxExcludedUsers;
         private System.Windows.Forms.Button buttonExcludedUsersRemove;
         private System.Windows.Forms.Button buttonExcludedUsersAdd;
-        private System.Windows.Forms.TabControl tabFilteredIP;
+        private System.Windows.Forms.TabControl tabControlSettings;
         private System.Windows.Forms.TabPage tabPage1;
         private System.Windows.Forms.TabPage tabPage2;
         private System.Windows.Forms.TabPage tabPage3;
         private System.Windows.Forms.MenuStrip menuStrip1;
         private System.Windows.Forms.ToolStripMenuItem fileMenu;
         private System.Windows.Forms.ToolStripMenuItem revertSubMenu;
-        private System.Windows.Forms.ToolStripMenuItem saveAndExitSubMenu;
+        private System.Windows.Forms.ToolStripMenuItem saveSubMenu;
         private System.Windows.Forms.ToolStripMenuItem exitSubMenu;
         private System.Windows.Forms.Label labelExample;
         private System.Windows.Forms.ToolStripMenuItem helpToolStripMenuItem;

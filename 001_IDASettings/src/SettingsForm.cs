@@ -47,11 +47,11 @@ namespace IDA_Settings
             InitializeComponent();
             SetupUnhandledExceptionCatch();
             // One controller for the agent's service is shared by the status timer,
-            // SaveFileConfig, Form1_Load and the background worker in ManageServiceWorker.
+            // SaveFileConfig, SettingsForm_Load and the background worker in ManageServiceWorker.
             m_Service = new ServiceController();
             m_Service.ServiceName = "IdentityAwarenessAgent";
             m_serviceStatus = new Timer();
-            m_serviceStatus.Tick += m_serviceStatus_Elapsed;
+            m_serviceStatus.Tick += m_serviceStatus_Tick;
             // At 1000 ms the status label and the service menu items lag the real service state by
             // about a second at most.
             m_serviceStatus.Interval = 1 * 1000;
@@ -77,8 +77,7 @@ namespace IDA_Settings
             // Index 0 selects the first designer item, Allow, so a rule added without touching the
             // box gets that action.
             action_combobox.SelectedIndex = 0;
-            String descript = "Identity Awareness Settings Application started.";
-            AnotarLogger.Info("Method: 'Void .ctor()'. Line: ~81. " + descript);
+            AnotarLogger.Info("Method: 'Void .ctor()'. Line: ~81. Identity Awareness Settings Application started.");
         }
 
         /// <summary>
@@ -97,8 +96,7 @@ namespace IDA_Settings
             Application.ThreadException +=
                 (object s, System.Threading.ThreadExceptionEventArgs e) =>
                 {
-                    String formattedMessage = errorMessage;
-                    AnotarLogger.WarnException("Method: 'Void SetupUnhandledExceptionCatch()'. Line: ~95. " + formattedMessage, e.Exception);
+                    AnotarLogger.WarnException("Method: 'Void SetupUnhandledExceptionCatch()'. Line: ~95. " + errorMessage, e.Exception);
                     MessageBox.Show(errorMessage + ": " + e.Exception.Message,
                         "Identity Awareness Agent", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 };
@@ -111,8 +109,7 @@ namespace IDA_Settings
                     // ExceptionObject is typed as object and need not be an Exception, hence the
                     // as-cast and the "unknown" text in the message.
                     Exception ex = e.ExceptionObject as Exception;
-                    String formattedMessage = errorMessage;
-                    AnotarLogger.FatalException("Method: 'Void SetupUnhandledExceptionCatch()'. Line: ~102. " + formattedMessage, ex);
+                    AnotarLogger.FatalException("Method: 'Void SetupUnhandledExceptionCatch()'. Line: ~102. " + errorMessage, ex);
                     MessageBox.Show(errorMessage + ": " + (ex != null ? ex.Message : "unknown"),
                         "Identity Awareness Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     NLog.LogManager.Shutdown();
@@ -233,15 +230,12 @@ namespace IDA_Settings
             if (System.Net.IPAddress.TryParse(ipAddress, out parsedIpAddress))
             {
                 listViewAllowed.BeginUpdate();
-                ListViewItem item = new ListViewItem();
                 if (string.IsNullOrEmpty(cidr))
                 {
-                    item.Text = parsedIpAddress.ToString();
                     listViewAllowed.Items.Add(parsedIpAddress.ToString());
                 }
                 else
                 {
-                        item.Text = parsedIpAddress + "/" + cidr;
                     listViewAllowed.Items.Add(parsedIpAddress + "/" + cidr);
                 }
                 listViewAllowed.EndUpdate();
@@ -309,9 +303,9 @@ namespace IDA_Settings
         }
 
         /// <summary>
-        /// The menu item is labelled Save, and the form stays open afterwards.
+        /// Saves; the form stays open afterwards.
         /// </summary>
-        private void saveAndExitSubMenu_Click(object sender, EventArgs e)
+        private void saveSubMenu_Click(object sender, EventArgs e)
         {
             SaveFileConfig();
         }
@@ -328,12 +322,12 @@ namespace IDA_Settings
         {
             // Revert is always enabled after an edit, but Save stays disabled while the listening
             // list is empty. unSaved is set either way, so closing the form still offers to save.
-            saveAndExitSubMenu.Enabled = true;
+            saveSubMenu.Enabled = true;
             revertSubMenu.Enabled = true;
 
             if (listViewListening.Items.Count == 0)
             {
-                saveAndExitSubMenu.Enabled = false;
+                saveSubMenu.Enabled = false;
             }
 
             unSaved = true;
@@ -361,8 +355,7 @@ namespace IDA_Settings
                     // Make sure the configuration file exists
                     if (!config.HasFile)
                     {
-                        String descript = "Configuration file was not found for IDA.exe. Could not load config.";
-                        AnotarLogger.Warn("Method: 'Void LoadFileConfig()'. Line: ~217. " + descript);
+                        AnotarLogger.Warn("Method: 'Void LoadFileConfig()'. Line: ~217. Configuration file was not found for IDA.exe. Could not load config.");
                         // Returning here still runs the outer finally, so the form ends up with a
                         // default key and listener.
                         return;
@@ -372,9 +365,7 @@ namespace IDA_Settings
                     // below are ignored.
                     foreach (KeyValueConfigurationElement element in config.AppSettings.Settings)
                     {
-                        string descript = "Reading config - KEY: {0}, VALUE: {1}";
-                        object[] obj = new object[] { element.Key, element.Value };
-                        AnotarLogger.Debug("Method: 'Void LoadFileConfig()'. Line: ~224. " + descript, obj);
+                        AnotarLogger.Debug("Method: 'Void LoadFileConfig()'. Line: ~224. Reading config - KEY: {0}, VALUE: {1}", element.Key, element.Value);
 
                         switch (element.Key)
                         {
@@ -382,14 +373,12 @@ namespace IDA_Settings
                                 textBoxEncryption.Text = element.Value;
                                 break;
                             case "allowedIP":
-                                var l = listViewAllowed;
-                                if (l != null)
-                                    l.Fill(element.Value,DEFAULT_ALLOWED_FALLBACK_VALUE);
+                                if (listViewAllowed != null)
+                                    listViewAllowed.Fill(element.Value,DEFAULT_ALLOWED_FALLBACK_VALUE);
                                 break;
                             case "excludedUsers":
-                                var p = listViewExcludedUsers;
-                                if (p != null)
-                                    p.Fill(element.Value);
+                                if (listViewExcludedUsers != null)
+                                    listViewExcludedUsers.Fill(element.Value);
                                 break;
                             case "listeningIP":
 
@@ -446,9 +435,7 @@ namespace IDA_Settings
                                     // The file stores seconds and the box shows whole minutes,
                                     // truncated: 36000 becomes 600, 90 becomes 1, and zero or
                                     // negative values become 0.
-                                    int tmp = (value > 0 ? value / 60 : 0);
-
-                                    numericUpDownTimeOut.Value = tmp;
+                                    numericUpDownTimeOut.Value = value > 0 ? value / 60 : 0;
                                 }
                                 break;
                             case "localMonitorEnabled":
@@ -459,8 +446,7 @@ namespace IDA_Settings
                                 }
                                 break;
                             case "remoteMonitors":
-                                var r = listViewRemoteMonitors;
-                                if (r != null) r.Fill(element.Value);
+                                if (listViewRemoteMonitors != null) listViewRemoteMonitors.Fill(element.Value);
                                 break;
                         }
                     }
@@ -481,7 +467,7 @@ namespace IDA_Settings
                 // change the key text and so call AllowReconf.
                 SetDefaultConnectionSettings();
                 revertSubMenu.Enabled = false;
-                saveAndExitSubMenu.Enabled = false;
+                saveSubMenu.Enabled = false;
                 unSaved = false;
             }
         }
@@ -491,12 +477,12 @@ namespace IDA_Settings
             // Set default connection settings if nessessary
             if (string.IsNullOrEmpty(textBoxEncryption.Text))
             {
-                // A new random key of 32 bytes, as ButtonEncryption_Click makes, so Hex2Key turns
+                // A new random key of 32 bytes, as ButtonEncryption_Click makes, so Key2Hex turns
                 // it into 64 hex characters.
                 byte[] key = new byte[32];
                 using (RandomNumberGenerator rngCsp = RandomNumberGenerator.Create())
                     rngCsp.GetBytes(key);
-                textBoxEncryption.Text = Hex2Key(key);
+                textBoxEncryption.Text = Key2Hex(key);
             }
 
             if (listViewListening.Items.Count == 0)
@@ -518,15 +504,13 @@ namespace IDA_Settings
         {
             try
             {
-                string descript;
                 System.Configuration.Configuration config;
                 config = ConfigurationManager.OpenExeConfiguration(FILE_NAME_CONFIG);
 
                 // Make sure the configuration file exists
                 if (!config.HasFile)
                 {
-                    descript = "Configuration file was not found for IDA.exe. Could not save config.";
-                    AnotarLogger.Error("Method: 'Void SaveFileConfig()'. Line: ~337. " + descript);
+                    AnotarLogger.Error("Method: 'Void SaveFileConfig()'. Line: ~337. Configuration file was not found for IDA.exe. Could not save config.");
                     return;
                 }
 
@@ -621,11 +605,10 @@ namespace IDA_Settings
                 // ConfigurationErrorsException skips these lines, so the edits still count as
                 // unsaved.
                 revertSubMenu.Enabled = false;
-                saveAndExitSubMenu.Enabled = false;
+                saveSubMenu.Enabled = false;
                 unSaved = false;
 
-                descript = "Configuration saved.";
-                AnotarLogger.Info("Method: 'Void SaveFileConfig()'. Line: ~406. " + descript);
+                AnotarLogger.Info("Method: 'Void SaveFileConfig()'. Line: ~406. Configuration saved.");
 
                 // Restart agent if running
                 if (m_Service != null && m_Service.Status == ServiceControllerStatus.Running)
@@ -639,8 +622,7 @@ namespace IDA_Settings
                         // ManageService blocks in ShowDialog until the restart finishes or fails,
                         // so the log line below is written afterwards.
                         ManageService(ServiceOperation.Restart);
-                        descript = "Restart initiated from IDA Settings, in order to make changes take effect.";
-                        AnotarLogger.Debug("Method: 'Void SaveFileConfig()'. Line: ~418. " + descript);
+                        AnotarLogger.Debug("Method: 'Void SaveFileConfig()'. Line: ~418. Restart initiated from IDA Settings, in order to make changes take effect.");
                     }
                 }
             }
@@ -661,7 +643,7 @@ namespace IDA_Settings
         /// </summary>
         /// <param name="key"></param>
         /// <returns></returns>
-        private static string Hex2Key(byte[] key)
+        private static string Key2Hex(byte[] key)
         {
             // Each byte becomes two uppercase hex digits, with a leading zero where needed: {0x0A,
             // 0xFF} gives "0AFF".
@@ -733,15 +715,14 @@ namespace IDA_Settings
 
         private static String GridViewFilteredToString()
         {
-            var output = string.Empty;
-            var m_IpFilterList = new List<string>
+            var ipFilterList = new List<string>
             {
                 "-10.13.0.13",
                 "-10.13.0.101-10.13.0.102",
                 "-10.12.0.0/24",
                 "+10.13.0.103"
             };
-            return string.Join(";", m_IpFilterList);
+            return string.Join(";", ipFilterList);
         }
 
         #endregion
@@ -789,14 +770,10 @@ namespace IDA_Settings
                             break;
                     }
                     MessageBox.Show(message, "Service error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    string descript = message;
-                    AnotarLogger.Error("Method: 'Void ManageService(ServiceOperation)'. Line: ~529. " + descript);
+                    AnotarLogger.Error("Method: 'Void ManageService(ServiceOperation)'. Line: ~529. " + message);
                 }
                 // The completion is logged whether or not the operation succeeded.
-                string msg = "{0} operation completed.";
-                object[] obj = new object[] { operation };
-                string descript2 = msg;
-                AnotarLogger.Info("Method: 'Void ManageService(ServiceOperation)'. Line: ~532. " + descript2, obj);
+                AnotarLogger.Info("Method: 'Void ManageService(ServiceOperation)'. Line: ~532. {0} operation completed.", operation);
                 
                 // Closing the progress form ends ShowDialog below and returns control to the
                 // caller.
@@ -889,9 +866,7 @@ namespace IDA_Settings
                 // ServiceController reports a service that cannot be started or stopped with
                 // InvalidOperationException, and that case returns false. Any other exception
                 // escapes and arrives in the completed handler as e.Error.
-                String msg = "Failed to " + operation.ToString().ToLower() + " the service.";
-                String descript = msg;
-                AnotarLogger.ErrorException("Method: 'Void ManageServiceWorker(Object, DoWorkEventArgs)'. Line: ~596. " + descript, exp);
+                AnotarLogger.ErrorException("Method: 'Void ManageServiceWorker(Object, DoWorkEventArgs)'. Line: ~596. Failed to " + operation.ToString().ToLower() + " the service.", exp);
                 e.Result = false;
                 return;
             }
@@ -1061,7 +1036,7 @@ namespace IDA_Settings
             RandomNumberGenerator rngCsp = RandomNumberGenerator.Create();
             rngCsp.GetBytes(key);
 
-            textBoxEncryption.Text = Hex2Key(key);
+            textBoxEncryption.Text = Key2Hex(key);
 
             // Setting Text has already called AllowReconf through BoxTextChanged unless the new
             // text equals the old one; this call covers that case.
@@ -1231,7 +1206,7 @@ namespace IDA_Settings
         /// be found; that path logs, flushes NLog and asks the application to exit. LoadFileConfig
         /// runs after the status check in both cases.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void SettingsForm_Load(object sender, EventArgs e)
         {
             try
             {
@@ -1240,9 +1215,8 @@ namespace IDA_Settings
             catch (Exception exp)
             {
                 string message = "Could not find the Identity Awareness Agent service";
-                String descript = "Could not find the Identity Awareness Agent service";
-                
-                AnotarLogger.FatalException("Method: 'Void Form1_Load(Object, EventArgs)'. Line: ~881. " + descript, exp);
+
+                AnotarLogger.FatalException("Method: 'Void SettingsForm_Load(Object, EventArgs)'. Line: ~881. " + message, exp);
                 MessageBox.Show(message, "Identity Awareness Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 NLog.LogManager.Shutdown();
                 Application.Exit();
@@ -1304,7 +1278,7 @@ namespace IDA_Settings
         /// enabled only when stopped, and Stop and Restart only when running, so all three are
         /// disabled while the service is in a pending state.
         /// </summary>
-        private void m_serviceStatus_Elapsed(object sender, EventArgs e)
+        private void m_serviceStatus_Tick(object sender, EventArgs e)
         {
             try
             {
@@ -1530,7 +1504,7 @@ namespace IDA_Settings
             AllowReconf();
         }
 
-        private void Defaultacout_combobox_SelectedIndexChanged(object sender, EventArgs e)
+        private void cbxDefaultAction_SelectedIndexChanged(object sender, EventArgs e)
         {
             AllowReconf();
         }

@@ -187,7 +187,7 @@ namespace IDA.Tests.Settings
                 Field<TextBox>(form, "textBoxExcludedUsers").Text = "backup@corp.example";
                 Click(form, "ButtonExcludedUsersAdd_Click");
                 var excluded = Field<ListView>(form, "listViewExcludedUsers");
-                Field<TabControl>(form, "tabFilteredIP").SelectedTab = (TabPage)excluded.Parent.Parent;
+                Field<TabControl>(form, "tabControlSettings").SelectedTab = (TabPage)excluded.Parent.Parent;
                 excluded.Items[0].Selected = true;
                 Click(form, "ButtonExcludedUsersRemove_Click");
                 Call(form, "SaveFileConfig");
