@@ -192,21 +192,29 @@ namespace IDA_Settings
             {
                 SaveFileConfig();
 
-                m_Service.Refresh();
-                if (m_Service.Status != ServiceControllerStatus.Stopped)
-                {
-                    m_Service.Stop();
-                    // Waiting for Stopped keeps Start from being issued while the service is
-                    // still stopping.
-                    m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
-                }
-                m_Service.Start();
-                m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
+                RestartService();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Failed to restart the service: " + ex.Message, "Identity Awareness Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+
+        /// <summary>
+        /// Stops the service unless it is stopped, then starts it, waiting for each state.
+        /// </summary>
+        private void RestartService()
+        {
+            m_Service.Refresh();
+            if (m_Service.Status != ServiceControllerStatus.Stopped)
+            {
+                m_Service.Stop();
+                // Waiting for Stopped keeps Start from being issued while the service is
+                // still stopping.
+                m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
+            }
+            m_Service.Start();
+            m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
         }
 
         /// <summary>
@@ -231,11 +239,7 @@ namespace IDA_Settings
         /// </summary>
         private void ButtonEncryption_Click(object sender, EventArgs e)
         {
-            // 32 random bytes become a 64-character hex key through Hex2Key.
-            RandomNumberGenerator RNG = RandomNumberGenerator.Create();
-            byte[] key = new byte[32];
-            RNG.GetBytes(key);
-            textBoxEncryption.Text = Hex2Key(key);
+            textBoxEncryption.Text = NewKey();
             AllowReconf();
             groupBoxEncryption.Focus();
         }
@@ -551,14 +555,7 @@ namespace IDA_Settings
             // Same order as ButtonOK_Click, which also shows a failure; the form then closes.
             try
             {
-                m_Service.Refresh();
-                if (m_Service.Status != ServiceControllerStatus.Stopped)
-                {
-                    m_Service.Stop();
-                    m_Service.WaitForStatus(ServiceControllerStatus.Stopped, SERVICE_TIMEOUT);
-                }
-                m_Service.Start();
-                m_Service.WaitForStatus(ServiceControllerStatus.Running, SERVICE_TIMEOUT);
+                RestartService();
             }
             catch (Exception ex)
             {
@@ -677,10 +674,7 @@ namespace IDA_Settings
         {
             if (string.IsNullOrEmpty(textBoxEncryption.Text))
             {
-                byte[] key = new byte[32]; // a new random key
-                using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
-                    rng.GetBytes(key);
-                textBoxEncryption.Text = Hex2Key(key);
+                textBoxEncryption.Text = NewKey();
             }
             if (listViewAllowed.Items.Count == 0)
             {
@@ -755,6 +749,17 @@ namespace IDA_Settings
             tmpConfig.Save(ConfigurationSaveMode.Modified);
             
             unSaved = false;
+        }
+
+        /// <summary>
+        /// 32 random bytes as a 64-character hex key.
+        /// </summary>
+        private static string NewKey()
+        {
+            byte[] key = new byte[32];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                rng.GetBytes(key);
+            return Hex2Key(key);
         }
 
         /// <summary>

@@ -477,12 +477,8 @@ namespace IDA_Settings
             // Set default connection settings if nessessary
             if (string.IsNullOrEmpty(textBoxEncryption.Text))
             {
-                // A new random key of 32 bytes, as ButtonEncryption_Click makes, so Key2Hex turns
-                // it into 64 hex characters.
-                byte[] key = new byte[32];
-                using (RandomNumberGenerator rngCsp = RandomNumberGenerator.Create())
-                    rngCsp.GetBytes(key);
-                textBoxEncryption.Text = Key2Hex(key);
+                // A new random key, as ButtonEncryption_Click makes.
+                textBoxEncryption.Text = NewKey();
             }
 
             if (listViewListening.Items.Count == 0)
@@ -637,6 +633,18 @@ namespace IDA_Settings
         #endregion
 
         #region Helper functions
+
+        /// <summary>
+        /// Fills 32 bytes from the platform's cryptographic random generator and gives them as 64
+        /// hex characters.
+        /// </summary>
+        private static string NewKey()
+        {
+            byte[] key = new byte[32];
+            using (RandomNumberGenerator rngCsp = RandomNumberGenerator.Create())
+                rngCsp.GetBytes(key);
+            return Key2Hex(key);
+        }
 
         /// <summary>
         /// Converts a list of key bytes to a printable hex string
@@ -1027,16 +1035,11 @@ namespace IDA_Settings
         }
 
         /// <summary>
-        /// Fills 32 bytes from the platform's cryptographic random generator and shows them as 64
-        /// hex characters.
+        /// Shows a new random key.
         /// </summary>
         private void ButtonEncryption_Click(object sender, EventArgs e)
         {
-            byte[] key = new byte[32];
-            RandomNumberGenerator rngCsp = RandomNumberGenerator.Create();
-            rngCsp.GetBytes(key);
-
-            textBoxEncryption.Text = Key2Hex(key);
+            textBoxEncryption.Text = NewKey();
 
             // Setting Text has already called AllowReconf through BoxTextChanged unless the new
             // text equals the old one; this call covers that case.
